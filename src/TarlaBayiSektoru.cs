@@ -56,7 +56,7 @@ public sealed class TarlaBayiSektoru : ArayuzSektoru
 		d.IslemKosulu("cari", 0, static (k, app) => k.Metin("tur") != "tedarikci" && !k.Bos("aktif"));
 		// Inactive accounts are grey before anything else, so an inactive account with overdue
 		// debt still shows grey, not yellow.
-		d.SatirRengi("cari", static (k, app) => !k.Bos("aktif") ? "gri" : k.Ondalik("vadesi_gecmis") > 0 ? "sari" : null);
+		d.SatirRengi("cari", static (k, app) => k.Bos("aktif") ? "gri" : k.Ondalik("vadesi_gecmis") > 0 ? "sari" : null);
 
 		// The season defaults to the current calendar year, taken from Saat.Simdi, which is boxed
 		// as long.
@@ -180,7 +180,7 @@ public sealed class TarlaBayiSektoru : ArayuzSektoru
 			return Tb.Kars(bitis, Tr.TarihEkle(Tr.Bugun(), 60)) <= 0 ? "sari" : null;
 		});
 
-		d.PanoOzel(7, TbArayuz.PanoBeklenti);
+		d.PanoOzel(7, static app => TbArayuz.PanoBeklenti(app));
 		d.Rapor("alacak-yaslandirma", TbRaporlar.Yaslandirma);
 		d.Rapor("gubre-icmal", TbRaporlar.GubreIcmal);
 		d.Rapor("skt-lot", TbRaporlar.Skt);
@@ -229,10 +229,10 @@ public sealed class TarlaBayiSektoru : ArayuzSektoru
 			});
 		}
 		var alis = app.Db.DegerTam("SELECT `id` FROM `alis` WHERE `beklenen_karekod` > `okutulan_karekod` ORDER BY `id` DESC LIMIT 1");
-		if (alis != 0) yield return new EkranSenaryosu("sayfa-mal-kabul-alis", "s:mal-kabul", new { alis_id = alis });
+		if (alis != 0) yield return new EkranSenaryosu("sayfa-mal-kabul-alis", "s:mal-kabul", new { alis = alis });
 		yield return new EkranSenaryosu("sayfa-bildirim-merkezi-gubre", "s:bildirim-merkezi", new { sistem = "GUBRE_ICMAL" });
 		yield return new EkranSenaryosu("sayfa-bildirim-merkezi-gts", "s:bildirim-merkezi", new { sistem = "GTS", durum = "tumu" });
-		yield return new EkranSenaryosu("sayfa-vade-tahsilat-tumu", "s:vade-tahsilat", new { cari_id = "tumu" });
+		yield return new EkranSenaryosu("sayfa-vade-tahsilat-tumu", "s:vade-tahsilat", new { kapsam = "tumu" });
 		var cari = app.Db.DegerTam("SELECT `cari_id` FROM `satis` GROUP BY `cari_id` ORDER BY COUNT(*) DESC LIMIT 1");
 		if (cari != 0) yield return new EkranSenaryosu("liste-cari-ciftci360", "v:cari", cari);
 		var receteli = app.Db.DegerTam("SELECT `id` FROM `satis` WHERE `recete_id` IS NOT NULL AND COALESCE(`iptal`, 0) = 0 ORDER BY `id` DESC LIMIT 1");

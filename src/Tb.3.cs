@@ -66,8 +66,12 @@ public static partial class Tb
         // When lines are not sent (header-only edit), the stored lines of the old record are used,
         // so the total and checks still see the full sale; a new sale with no lines totals zero.
         var tumKalemler = kalemler ?? (eski != null ? app.Kalemler("satis", eski.Id) : new List<Kayit>());
-        var top = SatisToplam(tumKalemler, satOran, VadeAy(Gun(s["tarih"]), satVade));
+        var vadeAy = VadeAy(Gun(s["tarih"]), satVade);
+        var top = SatisToplam(tumKalemler, satOran, vadeAy);
         s["genel_toplam"] = top.Genel;
+        s["vade_ay"] = vadeAy;
+        s["vade_farki_toplam"] = top.VadeFarki;
+        s["vade_farki_kdv"] = top.Kdv - SatisToplam(tumKalemler, 0, 0).Kdv;
 
         var dk = SatisKontrol(app, s, tumKalemler, eski?.Id);
         // Distinct drops repeated messages so the same rule failure shows once.

@@ -8,8 +8,6 @@ namespace TarlaBayi;
 
 public static partial class Tb
 {
-    public sealed partial record AcikBorc(string Tur, long Id, string No, string Tarih, string Vade, decimal Tutar, decimal Kalan);
-
     private static readonly KaydetSecenek SistemYazimi = new() { Sessiz = true, Denetim = false };
     internal static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
@@ -223,7 +221,7 @@ public static partial class Tb
     /// iptal olmayan son bildirim aynı miktar ve karekod sayısını taşıyorsa o döner; aksi halde yeni bildirim açılır.
     /// </summary>
     public static long? BildirimYaz(Uygulama app, string sistem, string islem, string kaynakTur, long kaynakId,
-        long? cariId, long karekod, decimal miktar, string aciklama = "", string? zaman = null)
+        long? cariId, long karekod, decimal miktar, string aciklama = "", string? miladZaman = null)
     {
         var var = app.Db.Satir(@"SELECT * FROM `bildirim`
             WHERE `sistem` = ? AND `islem` = ? AND `kaynak_tur` = ? AND `kaynak_id` = ? ORDER BY `id` DESC LIMIT 1",
@@ -250,7 +248,7 @@ public static partial class Tb
         // The figures changed after the last one left, so a new notification is opened below.
         // Nothing owed and nothing open means nothing to write.
         if (sayi) return null;
-        var d = string.IsNullOrEmpty(zaman) ? Tr.Simdi() : zaman!;
+        var d = string.IsNullOrEmpty(miladZaman) ? Tr.Simdi() : miladZaman!;
         return app.Kaydet("bildirim", new Kayit
         {
             ["sistem"] = sistem, ["islem"] = islem, ["kaynak_tur"] = kaynakTur, ["kaynak_id"] = kaynakId,

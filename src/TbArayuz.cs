@@ -20,7 +20,7 @@ public static class TbArayuz
     public static string WhatsApp(string telefon, string metin) => "https://wa.me/" + Tr.TelefonUluslararasi(telefon) + "?text=" + Uri.EscapeDataString(metin);
     public static TextBlock Yok() => Ui.Yazi("—", true, 13, false, false);
     public static TextBlock Kucuk(string metin, string? renk = null) { var t = Ui.Yazi(metin, renk == null, 11.5, false, true); if (renk != null) t.SetResourceReference(TextBlock.ForegroundProperty, renk); return t; }
-    public static WrapPanel Dugmeler(IEnumerable<UIElement> dugmeler) { var wp = new WrapPanel(); foreach (var b in dugmeler) { if (b is FrameworkElement fe) fe.Margin = new Thickness(0, 0, 8, 8); wp.Children.Add(b); } return wp; }
+    public static WrapPanel Dugmeler(params IEnumerable<UIElement> dugmeler) { var wp = new WrapPanel(); foreach (var b in dugmeler) { if (b is FrameworkElement fe) fe.Margin = new Thickness(0, 0, 8, 8); wp.Children.Add(b); } return wp; }
     public static UIElement CariDetay(Kayit k, Uygulama app)
     {
         // Every role except "depo" sees the money figures; the WhatsApp debt reminder also depends
@@ -49,7 +49,7 @@ public static class TbArayuz
         icerik.Add(Ui.Istatistik("Açık reçete", app.Say("recete", new Kosul { ["cari_id"] = id, ["durum"] = new[] { "acik", "kismi" } }).ToString(Bicim.Kultur), "belge", "mavi"));
         var bolum = Ui.Dikey(12, Ui.Izgara(icerik, 2));
         var dugme = new List<UIElement>();
-        if (app.Kimlik.Izin("satis", "yaz")) dugme.Add(Ui.Buton("Hızlı satış", "ana", "sepet", () => Gezgin.Sayfa("hizli-satis", new { cari = id })));
+        if (app.Kimlik.Izin("satis", "yaz")) dugme.Add(Ui.Buton("Hızlı satış", "ana", "sepet", () => Gezgin.Sayfa("hizli-satis", new { cari_id = id })));
         if (app.Kimlik.Izin("cari_hareket", "yaz")) dugme.Add(Ui.Buton("Tahsilat al", "ikincil", "para", () => Gezgin.YeniKayit("cari_hareket", new { cari_id = id, tur = "tahsilat" })));
         if (app.Kimlik.Izin("saha_ziyaret", "yaz")) dugme.Add(Ui.Buton("Saha notu", "ikincil", "yaprak", () => Gezgin.YeniKayit("saha_ziyaret", new { cari_id = id })));
         if (app.Kimlik.Izin("recete", "yaz")) dugme.Add(Ui.Buton("Reçete gir", "ikincil", "belge", () => Gezgin.YeniKayit("recete", new { cari_id = id })));
