@@ -11,6 +11,9 @@ public class BaslangicTest : Ortak
     public void OzTest(string ad) => Assert.Null(Baslat.TestCalistir(Sektor, D, ad));
 
     [Fact]
+    public void TestAnahtari() => Assert.Equal(0, Giris.Main(["--test"]));
+
+    [Fact]
     public void DemoDosyasi()
     {
         var dosya = Path.Combine(Path.GetTempPath(), "tarlabayi-demo-" + Guid.NewGuid().ToString("N") + ".db");

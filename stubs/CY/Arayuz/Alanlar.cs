@@ -22,6 +22,8 @@ public class SecimAlani : ContentControl
         if (bos != null) Kutu.Items.Add(new SecimOgesi("", bos));
         foreach (var o in ogeler) Kutu.Items.Add(o);
         SeciliDeger = secili;
+        Focusable = false;
+        IsTabStop = false;
         Content = AlanYardimi.Etiketli(etiket, Kutu);
         Kutu.SelectionChanged += (_, _) => Degisti?.Invoke(this, EventArgs.Empty);
     }
@@ -79,6 +81,8 @@ public class MetinAlani : ContentControl
             sp.Children.Add(new TextBlock { Text = aciklama, Foreground = Renkler.Soluk, FontSize = 11.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
             ic = sp;
         }
+        Focusable = false;
+        IsTabStop = false;
         Content = ic;
     }
 
@@ -99,6 +103,8 @@ public class TarihAlani : ContentControl
     public TarihAlani(string? etiket, DateTime? deger)
     {
         Kutu.SelectedDate = deger;
+        Focusable = false;
+        IsTabStop = false;
         Content = AlanYardimi.Etiketli(etiket, Kutu);
     }
 

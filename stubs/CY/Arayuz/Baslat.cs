@@ -31,7 +31,7 @@ public static class Baslat
                 case "--ekran": ekran = Sonraki() ?? Path.Combine(Environment.CurrentDirectory, "ekran"); break;
             }
         }
-        if (test || demo) KonsolaBaglan();
+        if (test || demo || ekran != null) KonsolaBaglan();
 
         Davranis d;
         try
@@ -84,9 +84,7 @@ public static class Baslat
     [MethodImpl(MethodImplOptions.NoInlining)]
     static int Pencere(ArayuzSektoru sektor, Davranis d, Uygulama app, string? ekranKlasoru)
     {
-        // TODO Helper B: return CY.Arayuz.Pencere.PencereAc.Calistir(sektor, d, app, ekranKlasoru);
-        Console.Error.WriteLine("Pencere henüz yok.");
-        return 1;
+        return CY.Arayuz.Pencere.PencereAc.Calistir(sektor, d, app, ekranKlasoru);
     }
 
     /// <summary>A new <see cref="Davranis"/> with the sector's registrations.</summary>
