@@ -14,8 +14,6 @@ public class Kimlik
 
     public void OturumAc(Kayit kullanici) => Kullanici = kullanici;
 
-    public void OturumKapat() => Kullanici = null;
-
     /// <summary>The stand-in grants every permission.</summary>
     public bool Izin(string tablo, string islem) => true;
 }
