@@ -159,7 +159,8 @@ public static class Tr
         sb.Append(lira == 0 ? "sıfır" : SayiYazi(lira)).Append(" Türk lirası");
         if (kurus > 0) sb.Append(' ').Append(SayiYazi(kurus)).Append(" kuruş");
         var metin = sb.ToString();
-        return TrBuyuk(metin[..1]) + metin[1..];
+        // Only a leading 'i' (iki …) needs the Turkish capital İ.
+        return (metin[0] == 'i' ? "İ" : char.ToUpperInvariant(metin[0]).ToString()) + metin[1..];
     }
 
     static string SayiYazi(decimal sayi)
@@ -200,16 +201,6 @@ public static class Tr
         var sb = new StringBuilder(s.Length);
         foreach (var c in s)
             sb.Append(c switch { 'I' => 'ı', 'İ' => 'i', _ => char.ToLowerInvariant(c) });
-        return sb.ToString();
-    }
-
-    /// <summary>Turkish upper case (i → İ, ı → I).</summary>
-    public static string TrBuyuk(string s)
-    {
-        if (string.IsNullOrEmpty(s)) return s ?? string.Empty;
-        var sb = new StringBuilder(s.Length);
-        foreach (var c in s)
-            sb.Append(c switch { 'i' => 'İ', 'ı' => 'I', _ => char.ToUpperInvariant(c) });
         return sb.ToString();
     }
 
