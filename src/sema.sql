@@ -4,7 +4,7 @@
 -- Dates are TEXT yyyy-MM-dd, times yyyy-MM-dd HH:mm:ss. Money and quantities REAL. Flags INTEGER 0/1.
 
 -- ---------------------------------------------------------------- stand-in tables
-CREATE TABLE IF NOT EXISTS ayar (anahtar TEXT PRIMARY KEY, deger TEXT);
+CREATE TABLE IF NOT EXISTS ayar (id INTEGER PRIMARY KEY, anahtar TEXT UNIQUE, deger TEXT);
 
 CREATE TABLE IF NOT EXISTS kullanici (
   id INTEGER PRIMARY KEY,
@@ -30,7 +30,7 @@ CREATE TABLE IF NOT EXISTS cari (
   aylik_vade_orani REAL, aylik_gecikme_orani REAL,
   son_gecikme_tahakkuk TEXT,
   varsayilan_odeme TEXT,
-  tahsilat_bolgesi TEXT, tahsilatci_id INTEGER,
+  tahsilat_bolgesi TEXT, tahsilatci_id INTEGER REFERENCES kullanici(id),
   iys_izni INTEGER DEFAULT 0, kvkk_onay_tarihi TEXT,
   aktif INTEGER DEFAULT 1
 );
@@ -95,7 +95,7 @@ CREATE TABLE IF NOT EXISTS karekod (
   karekod TEXT, gtin TEXT, seri_no TEXT,
   urun_id INTEGER, lot_id INTEGER, alis_id INTEGER,
   durum TEXT DEFAULT 'stokta',
-  satis_id INTEGER, iade_satis_id INTEGER, hareket_id INTEGER,
+  satis_id INTEGER, iade_satis_id INTEGER REFERENCES satis(id), hareket_id INTEGER,
   okutma_zamani TEXT DEFAULT (datetime('now','localtime'))
 );
 
@@ -103,7 +103,7 @@ CREATE TABLE IF NOT EXISTS karekod (
 CREATE TABLE IF NOT EXISTS alis (
   id INTEGER PRIMARY KEY,
   alis_no TEXT,
-  tedarikci_id INTEGER,
+  tedarikci_id INTEGER REFERENCES cari(id),
   fatura_no TEXT, fatura_tarihi TEXT DEFAULT (date('now','localtime')), irsaliye_no TEXT,
   depo TEXT DEFAULT 'merkez',
   vade_tarihi TEXT, odeme_durumu TEXT DEFAULT 'odenmedi',
@@ -157,8 +157,8 @@ CREATE TABLE IF NOT EXISTS satis (
   genel_toplam REAL DEFAULT 0,
   odenen REAL DEFAULT 0, kalan REAL DEFAULT 0,
   doz_gerekce TEXT,
-  risk_onay INTEGER DEFAULT 0, risk_onaylayan INTEGER,
-  satici_id INTEGER,
+  risk_onay INTEGER DEFAULT 0, risk_onaylayan INTEGER REFERENCES kullanici(id),
+  satici_id INTEGER REFERENCES kullanici(id),
   iptal INTEGER DEFAULT 0, iptal_nedeni TEXT, iptal_tarihi TEXT,
   bildirim_durumu TEXT DEFAULT 'gerekmez',
   notlar TEXT
@@ -189,7 +189,7 @@ CREATE TABLE IF NOT EXISTS cari_hareket (
   banka_komisyon_orani REAL DEFAULT 0,
   satis_id INTEGER,
   otomatik INTEGER DEFAULT 0,
-  tahsil_eden_id INTEGER,
+  tahsil_eden_id INTEGER REFERENCES kullanici(id),
   kapatilan TEXT,
   aciklama TEXT
 );
@@ -201,11 +201,11 @@ CREATE TABLE IF NOT EXISTS stok_hareket (
   tur TEXT,
   urun_id INTEGER, lot_id INTEGER,
   miktar REAL,
-  hedef_depo TEXT, hedef_lot_id INTEGER,
-  tedarikci_id INTEGER,
+  hedef_depo TEXT, hedef_lot_id INTEGER REFERENCES lot(id),
+  tedarikci_id INTEGER REFERENCES cari(id),
   neden TEXT,
   karekodlar TEXT,
-  onaylayan_id INTEGER,
+  onaylayan_id INTEGER REFERENCES kullanici(id),
   bildirim_durumu TEXT DEFAULT 'gerekmez',
   aciklama TEXT
 );
@@ -221,7 +221,7 @@ CREATE TABLE IF NOT EXISTS bildirim (
   olusma_zamani TEXT DEFAULT (datetime('now','localtime')),
   son_gonderim_siniri TEXT,
   durum TEXT DEFAULT 'bekliyor',
-  gonderim_zamani TEXT, gonderen_id INTEGER,
+  gonderim_zamani TEXT, gonderen_id INTEGER REFERENCES kullanici(id),
   onay_kodu TEXT, hata_mesaji TEXT,
   aciklama TEXT
 );
@@ -230,7 +230,7 @@ CREATE TABLE IF NOT EXISTS bildirim (
 CREATE TABLE IF NOT EXISTS saha_ziyaret (
   id INTEGER PRIMARY KEY,
   tarih TEXT DEFAULT (date('now','localtime')),
-  muhendis_id INTEGER,
+  muhendis_id INTEGER REFERENCES kullanici(id),
   cari_id INTEGER, parsel_id INTEGER,
   bitki_donemi TEXT, tespit_etmen TEXT, yogunluk TEXT,
   gozlem TEXT, oneri TEXT,

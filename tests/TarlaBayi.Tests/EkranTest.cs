@@ -35,6 +35,39 @@ public class EkranTest : Ortak
     }
 
     [Fact]
+    public void FormlarKalemlerVeVarsayilanlar()
+    {
+        // A purchase as the form saves it: a supplier from cari, its lines from the grid (a blank row left out).
+        Assert.Equal("cari", Ekran.Referans(App, "alis", "tedarikci_id"));
+        Assert.Equal("kullanici", Ekran.Referans(App, "satis", "satici_id"));
+        var ilk = Ekran.FormDegerleri(App, D, "alis", null, null);
+        var girilen = new Dictionary<string, string>(ilk) { ["tedarikci_id"] = Id("cari", "tur", "tedarikci").ToString() };
+        var urun = Id("urun", "tur", "gubre").ToString();
+        var satirlar = new[] { new Dictionary<string, string> { ["urun_id"] = urun, ["miktar"] = "10", ["birim_fiyat"] = "600", ["kdv_orani"] = "20" }, new() { ["urun_id"] = "", ["id"] = "" } };
+        var alis = App.Kaydet("alis", Ekran.FormKaydi(ilk, girilen, true), null, Ekran.KalemKayitlari(satirlar));
+        var lot = App.Bul("lot", App.Kalemler("alis", alis).Single().Tam("lot_id"))!;
+        Assert.Equal(10m, lot.Ondalik("giris_miktar"));
+        Assert.Equal(Tr.Bugun(), App.Bul("alis", alis)!.Metin("fatura_tarihi"));
+        // Editing starts with the stored lines and keeps their lot.
+        App.Kaydet("alis", new Kayit(), alis, Ekran.KalemKayitlari(Ekran.FormKalemleri(App, "alis", alis)));
+        Assert.Equal(lot.Id, App.Kalemler("alis", alis).Single().Tam("lot_id"));
+
+        // A new application record starts with today's date, so the hook computes its safe-harvest date.
+        var p = App.Db.Satir("SELECT p.`id`, p.`cari_id`, d.`urun_id`, d.`bekleme_suresi_gun` FROM `parsel` p JOIN `urun_doz` d ON d.`bitki` = p.`ekili_urun` WHERE d.`bekleme_suresi_gun` > 0 LIMIT 1")!;
+        ilk = Ekran.FormDegerleri(App, D, "uygulama_kaydi", null, new { cari_id = p.Tam("cari_id"), parsel_id = p.Id, urun_id = p.Tam("urun_id") });
+        Assert.Equal(Tr.Bugun(), ilk["uygulama_tarihi"]);
+        var uk = App.Bul("uygulama_kaydi", App.Kaydet("uygulama_kaydi", Ekran.FormKaydi(ilk, ilk, true)))!;
+        Assert.Equal(Tr.TarihEkle(Tr.Bugun(), (int)p.Tam("bekleme_suresi_gun"), "day"), uk.Metin("guvenli_hasat_tarihi"));
+
+        var menu = Ekran.Menu(App, D);
+        Assert.Contains(menu, g => g.Tur == "tablo" && g.Kod == "kullanici");
+        Assert.Contains(menu, g => g.Tur == "tablo" && g.Kod == "ayar");
+        var ayar = Ekran.Liste(App, D, "ayar").Single(s => s.Kayit.Metin("anahtar") == "max_iskonto").Kayit;
+        App.Kaydet("ayar", Ekran.FormKaydi(new Dictionary<string, string> { ["deger"] = "5" }, new Dictionary<string, string> { ["deger"] = "7,5" }, false), ayar.Id);
+        Assert.Equal("7.5", App.Ayar("max_iskonto"));
+    }
+
+    [Fact]
     public void SenaryolarCozulur()
     {
         var senaryolar = Sektor.EkranSenaryolari(App).ToList();

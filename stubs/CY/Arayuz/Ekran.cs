@@ -57,7 +57,7 @@ public static class Ekran
 
     /// <summary>A list's columns: the table's first eight columns other than id, then its Sanal fields.</summary>
     public static List<string> ListeSutunlari(Uygulama app, Davranis d, string tablo) =>
-        app.Kolonlar(tablo).Where(k => k != "id").Take(8).Concat(SanalAlanlar(d, tablo)).ToList();
+        app.Kolonlar(tablo).Where(Gosterilir).Take(8).Concat(SanalAlanlar(d, tablo)).ToList();
 
     // ------------------------------------------------------------------ a record
 
@@ -69,12 +69,14 @@ public static class Ekran
         return ad == kod ? alan : ad;
     }
 
-    /// <summary>The table a field "x_id" refers to ("x"), when that table exists; else null.</summary>
-    public static string? Referans(Uygulama app, string alan)
+    /// <summary>The table a field refers to: its REFERENCES in the schema, else "x" for a field "x_id" when that table exists; else null.</summary>
+    public static string? Referans(Uygulama app, string tablo, string alan)
     {
+        var sema = app.Db.DegerMetin("SELECT `table` FROM pragma_foreign_key_list(?) WHERE `from` = ?", tablo, alan);
+        if (!string.IsNullOrEmpty(sema)) return sema;
         if (!alan.EndsWith("_id", StringComparison.Ordinal) || alan.Length <= 3) return null;
-        var tablo = alan[..^3];
-        return app.TabloVar(tablo) ? tablo : null;
+        var ad = alan[..^3];
+        return app.TabloVar(ad) ? ad : null;
     }
 
     /// <summary>
@@ -84,7 +86,7 @@ public static class Ekran
     public static string DegerMetni(Uygulama app, string tablo, string alan, object? deger)
     {
         if (Cevir.NullVeyaBos(deger)) return "—";
-        if (Referans(app, alan) is { } refTablo && Cevir.SayisalMi(deger))
+        if (Referans(app, tablo, alan) is { } refTablo && Cevir.SayisalMi(deger))
         {
             var ad = app.GorunumAdi(refTablo, Cevir.Tam(deger));
             return ad.Length > 0 ? ad : Cevir.Metin(deger);
@@ -99,7 +101,7 @@ public static class Ekran
 
     /// <summary>A record's fields for its view: every column other than id, then the Sanal fields (pass the record with them).</summary>
     public static List<(string Alan, string Etiket, string Deger)> Alanlar(Uygulama app, Davranis d, string tablo, Kayit k) =>
-        app.Kolonlar(tablo).Where(a => a != "id").Concat(SanalAlanlar(d, tablo))
+        app.Kolonlar(tablo).Where(Gosterilir).Concat(SanalAlanlar(d, tablo))
             .Select(a => (a, Etiket(app, tablo, a), DegerMetni(app, tablo, a, k[a])))
             .ToList();
 
@@ -130,12 +132,16 @@ public static class Ekran
 
     // ------------------------------------------------------------------ the form
 
-    /// <summary>The form's fields: the table's columns other than id.</summary>
-    public static List<string> FormAlanlari(Uygulama app, string tablo) => app.Kolonlar(tablo).Where(a => a != "id").ToList();
+    /// <summary>The form's fields: the table's columns other than id (and parola).</summary>
+    public static List<string> FormAlanlari(Uygulama app, string tablo) => app.Kolonlar(tablo).Where(Gosterilir).ToList();
+
+    /// <summary>A column that lists, views and forms show: not the id, not a user's password hash.</summary>
+    static bool Gosterilir(string alan) => alan is not ("id" or "parola");
 
     /// <summary>
-    /// The form's starting texts (invariant): the stored record's when editing; for a new record the Varsayilan
-    /// defaults, then the values passed (an anonymous object or a dictionary).
+    /// The form's starting texts (invariant): the stored record's when editing; for a new record the schema's column
+    /// defaults (evaluated: a date default is today), then the Varsayilan defaults, then the values passed (an anonymous
+    /// object or a dictionary).
     /// </summary>
     public static Dictionary<string, string> FormDegerleri(Uygulama app, Davranis d, string tablo, long? id, object? degerler)
     {
@@ -147,6 +153,8 @@ public static class Ekran
                 foreach (var (a, v) in k) sonuc[a] = Cevir.Metin(v);
             return sonuc;
         }
+        foreach (var s in app.Db.Satirlar("SELECT `name`, `dflt_value` FROM pragma_table_info(?) WHERE `dflt_value` IS NOT NULL", tablo))
+            sonuc[s.Metin("name")] = app.Db.DegerMetin("SELECT " + s.Metin("dflt_value")) ?? "";
         if (d.Varsayilanlar.TryGetValue(tablo, out var varsayilanlar))
             foreach (var (alan, f) in varsayilanlar) sonuc[alan] = Cevir.Metin(f(app));
         foreach (var (a, v) in SayfaBaglami.Nesneden(degerler).Parametreler) sonuc[a] = v;
@@ -169,6 +177,26 @@ public static class Ekran
         return k;
     }
 
+    /// <summary>The form's starting line texts (invariant, with each line's id): the stored lines when editing, none for a new record.</summary>
+    public static List<Dictionary<string, string>> FormKalemleri(Uygulama app, string tablo, long? id) =>
+        (id is { } kayitId ? app.Kalemler(tablo, kayitId) : new List<Kayit>())
+            .Select(k => k.ToDictionary(kv => kv.Key, kv => Cevir.Metin(kv.Value), StringComparer.Ordinal))
+            .ToList();
+
+    /// <summary>The lines a form saves: each row with a filled field other than id, its texts through <see cref="GirdiCevir"/>.</summary>
+    public static List<Kayit> KalemKayitlari(IEnumerable<IReadOnlyDictionary<string, string>> satirlar)
+    {
+        var kalemler = new List<Kayit>();
+        foreach (var satir in satirlar)
+        {
+            if (satir.All(kv => kv.Key == "id" || kv.Value.Trim().Length == 0)) continue;
+            var k = new Kayit();
+            foreach (var (alan, metin) in satir) k[alan] = GirdiCevir(metin);
+            kalemler.Add(k);
+        }
+        return kalemler;
+    }
+
     /// <summary>
     /// A typed text as a value: blank → null; an integer (without a leading zero, up to 15 digits) → long;
     /// a decimal ("12.5", "1.234,5", "12,5") → decimal; a date dd.MM.yyyy → yyyy-MM-dd; else the text.
@@ -188,11 +216,12 @@ public static class Ekran
 
     // ------------------------------------------------------------------ navigation
 
-    /// <summary>The tables that get a list: the database's tables in creation order, without meta, user and line tables.</summary>
+    /// <summary>The tables that get a list: the database's tables in creation order, without meta and line tables; settings and users last.</summary>
     public static List<string> Tablolar(Uygulama app) =>
         app.Db.Kolon("SELECT `name` FROM `sqlite_master` WHERE `type` = 'table' AND `name` NOT LIKE 'sqlite_%' ORDER BY rowid")
             .Select(Cevir.Metin)
-            .Where(t => t is not ("ayar" or "kullanici") && !t.StartsWith("cy_", StringComparison.Ordinal) && !t.EndsWith("_kalem", StringComparison.Ordinal))
+            .Where(t => !t.StartsWith("cy_", StringComparison.Ordinal) && !t.EndsWith("_kalem", StringComparison.Ordinal))
+            .OrderBy(t => t is "ayar" or "kullanici")
             .ToList();
 
     /// <summary>The main window's navigation: the dashboard, the pages, the reports, the tables' lists, with titles from cy_baslik.</summary>

@@ -179,9 +179,9 @@ public class Uygulama : IDisposable
         return Db.Satirlar("SELECT * FROM " + Db.Q(kalemTablo) + " WHERE " + Db.Q(tablo + "_id") + " = ? ORDER BY `id`", id);
     }
 
-    static readonly string[] GorunumKolonlari = { "ad", "unvan", "parsel_adi", "lot_no", "karekod" };
+    static readonly string[] GorunumKolonlari = { "ad", "unvan", "parsel_adi", "lot_no", "karekod", "anahtar" };
 
-    /// <summary>The record's display name: its ad / unvan / parsel_adi / lot_no / karekod or number column, else "#id"; "" when there is no such record.</summary>
+    /// <summary>The record's display name: its ad / unvan / parsel_adi / lot_no / karekod / anahtar or number column, else "#id"; "" when there is no such record.</summary>
     public string GorunumAdi(string tablo, long id)
     {
         if (id == 0 || !TabloVar(tablo)) return string.Empty;

@@ -122,7 +122,7 @@ internal static class Cizim
             var alanlar = Ekran.Alanlar(app, d, tablo, tam).Select(a =>
             {
                 object deger = a.Deger;
-                if (Ekran.Referans(app, a.Alan) is { } refTablo && !tam.Bos(a.Alan))
+                if (Ekran.Referans(app, tablo, a.Alan) is { } refTablo && !tam.Bos(a.Alan))
                 {
                     var refId = tam.Tam(a.Alan);
                     deger = Ui.Baglanti(a.Deger, () => Gezgin.Ac(refTablo, refId));

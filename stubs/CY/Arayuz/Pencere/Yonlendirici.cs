@@ -37,7 +37,7 @@ internal sealed class Yonlendirici : IPencere
             _app.Bildir("uyari", "Kayıt bulunamadı.");
             return;
         }
-        var w = new KayitPenceresi(_app, _d, this, tablo, id) { Owner = Ana };
+        var w = new KayitPenceresi(_app, _d, this, tablo, id); // not owned: a page opened from it comes in front with the main window
         _kayitlar.Add(w);
         w.Closed += (_, _) => _kayitlar.Remove(w);
         w.Show();
