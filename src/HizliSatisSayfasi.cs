@@ -13,12 +13,23 @@ public static class HizliSatisSayfasi
 {
   static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-  /// <summary>Satış başlığı; satışı yapan oturumdaki kullanıcıdır.</summary>
-  public static Kayit Ust(Uygulama app, long cariId, long? parselId, long? receteId, string odemeTipi) => new()
+  /// <summary>Satış başlığı; satışı yapan oturumdaki kullanıcıdır. Doz gerekçesi önerilen miktarı aşan parsel satışında istenir.</summary>
+  public static Kayit Ust(Uygulama app, long cariId, long? parselId, long? receteId, string odemeTipi, string? dozGerekce = null) => new()
   {
     ["tarih"] = Tr.Bugun(), ["tur"] = "satis", ["cari_id"] = cariId, ["parsel_id"] = parselId, ["recete_id"] = receteId,
-    ["odeme_tipi"] = odemeTipi, ["satici_id"] = app.Kimlik.KullaniciId,
+    ["odeme_tipi"] = odemeTipi, ["satici_id"] = app.Kimlik.KullaniciId, ["doz_gerekce"] = dozGerekce,
   };
+
+  /// <summary>Yazılan satırlar (ürün, miktar, iskonto %): ilki urun_id / miktar / iskonto_yuzde, sonrakiler _1, _2… ekiyle sayfa parametrelerindedir.</summary>
+  public static List<Kayit> YazilanSatirlar(SayfaBaglami b)
+  {
+    var satirlar = new List<Kayit>();
+    for (var i = 0; b.Al(Ad("urun_id", i)) is { } urun; i++)
+      satirlar.Add(new Kayit { ["urun_id"] = urun, ["miktar"] = b.Al(Ad("miktar", i)), ["iskonto_yuzde"] = b.Al(Ad("iskonto_yuzde", i)) });
+    return satirlar;
+  }
+
+  static string Ad(string alan, int i) => i == 0 ? alan : alan + "_" + i.ToString(Inv);
 
   /// <summary>Okutulan kodlar ve yazılan satırlar satış kalemlerine çevrilir; fiş önizlemesi (toplam, vade, kontrol) birlikte döner.</summary>
   public static (List<Kayit> Kalemler, List<string> Uyarilar, Tb.SatisOnizleme Onizleme) Hazirla(Uygulama app, Kayit ust, string kodMetni, IEnumerable<Kayit> satirlar)
@@ -53,30 +64,49 @@ public static class HizliSatisSayfasi
     var kodKutusu = Ui.UzunMetin("Ambalaj karekodlarını okutun (her satıra bir)", b.Al("karekod"), "(01)GTIN(21)SERİ(17)YYAAGG(10)LOT", false, "Karekod takipli ürünlerde her ambalaj okutulur; karekodsuz ürünler aşağıdan ürün ve miktarla eklenir.");
     ((FrameworkElement)kodKutusu.Kutu).MinHeight = 110;
     kodKutusu.Kutu.AcceptsReturn = true;
-    var urunSecim = Ui.Secim(null, app.Listele("urun", new Kosul { ["aktif"] = 1 }, "ad ASC", 2000).Select(u => new SecimOgesi(u.Id.ToString(Inv), u.Metin("ad"))).ToList(), Tb.Metin(b.Al("urun_id")), "Ürün (karekodsuz)…");
-    urunSecim.Width = 320;
-    var miktarKutusu = Ui.Metin(null, b.Al("miktar"), "Miktar");
-    miktarKutusu.Width = 100;
+    // Karekodsuz ürünler satır satır yazılır; yazılan satırların altında hep bir boş satır kalır.
+    var urunler = app.Listele("urun", new Kosul { ["aktif"] = 1 }, "ad ASC", 2000).Select(u => new SecimOgesi(u.Id.ToString(Inv), u.Metin("ad"))).ToList();
+    var satirKutulari = new List<(SecimAlani Urun, MetinAlani Miktar, MetinAlani Iskonto)>();
+    var satirPaneli = Ui.Dikey(8);
+    foreach (var s in YazilanSatirlar(b).Append(new Kayit()))
+    {
+      var urunSecim = Ui.Secim(null, urunler, Tb.Metin(s["urun_id"]), "Ürün (karekodsuz)…");
+      urunSecim.Width = 320;
+      var miktarKutusu = Ui.Metin(null, Tb.Metin(s["miktar"]), "Miktar");
+      miktarKutusu.Width = 100;
+      var iskontoKutusu = Ui.Metin(null, Tb.Metin(s["iskonto_yuzde"]), "İskonto %");
+      iskontoKutusu.Width = 100;
+      satirKutulari.Add((urunSecim, miktarKutusu, iskontoKutusu));
+      satirPaneli.Children.Add(Ui.Yatay(10, urunSecim, miktarKutusu, iskontoKutusu));
+    }
+    var gerekceKutusu = Ui.Metin(null, b.Al("doz_gerekce"), "Doz gerekçesi (önerilen miktarı aşan satışta, ör. ikinci parsel)");
+    gerekceKutusu.Width = 540;
 
     // The form is carried in the page parameters, so the check step and the slip are drawn from one set of values.
     void Gonder(string? adim)
     {
       b.Parametreler.Clear();
       b.Parametreler["cari_id"] = cari.Id.ToString(Inv);
-      foreach (var (ad, deger) in new[] { ("parsel_id", parselSecim.SeciliDeger), ("recete_id", receteSecim.SeciliDeger), ("takip", odemeSecim.SeciliDeger), ("karekod", kodKutusu.Deger), ("urun_id", urunSecim.SeciliDeger), ("miktar", miktarKutusu.Deger) })
+      foreach (var (ad, deger) in new[] { ("parsel_id", parselSecim.SeciliDeger), ("recete_id", receteSecim.SeciliDeger), ("takip", odemeSecim.SeciliDeger), ("karekod", kodKutusu.Deger), ("doz_gerekce", gerekceKutusu.Deger) })
         if (!string.IsNullOrWhiteSpace(deger)) b.Parametreler[ad] = deger;
+      var i = 0;
+      foreach (var (urun, miktar, iskonto) in satirKutulari.Where(x => !string.IsNullOrWhiteSpace(x.Urun.SeciliDeger)))
+      {
+        foreach (var (ad, deger) in new[] { ("urun_id", urun.SeciliDeger), ("miktar", miktar.Deger), ("iskonto_yuzde", iskonto.Deger) })
+          if (!string.IsNullOrWhiteSpace(deger)) b.Parametreler[Ad(ad, i)] = deger;
+        i++;
+      }
       if (adim != null) b.Parametreler["odeme"] = adim;
       b.Yenile();
     }
 
-    icerik.Children.Add(Ui.Kart(Ui.Dikey(12, Ui.Yatay(10, parselSecim, receteSecim, odemeSecim), kodKutusu, Ui.Yatay(10, urunSecim, miktarKutusu),
-      TbArayuz.Dugmeler(Ui.Buton("Kontrol et", "ana", "onay", () => Gonder("kontrol")), Ui.Buton("Temizle", "hayalet", "kapat", () => { b.Parametreler.Clear(); b.Parametreler["cari_id"] = cari.Id.ToString(Inv); b.Yenile(); }))),
+    icerik.Children.Add(Ui.Kart(Ui.Dikey(12, Ui.Yatay(10, parselSecim, receteSecim, odemeSecim), kodKutusu, satirPaneli, gerekceKutusu,
+      TbArayuz.Dugmeler(Ui.Buton("Kontrol et", "ana", "onay", () => Gonder("kontrol")), Ui.Buton("Satır ekle", "hayalet", "ekle", () => Gonder(b.Al("odeme"))), Ui.Buton("Temizle", "hayalet", "kapat", () => { b.Parametreler.Clear(); b.Parametreler["cari_id"] = cari.Id.ToString(Inv); b.Yenile(); }))),
       cari.Metin("unvan")));
     if (Tb.Metin(b.Al("odeme")) != "kontrol") return icerik;
 
-    var ust = Ust(app, cari.Id, MalKabulSayfasi.SayiyaCevir(Tb.Metin(b.Al("parsel_id"))), MalKabulSayfasi.SayiyaCevir(Tb.Metin(b.Al("recete_id"))), Tb.Metin(b.Al("takip", "nakit")));
-    var satirlar = Cevir.SayisalMi(Tb.Metin(b.Al("urun_id"))) ? new List<Kayit> { new() { ["urun_id"] = Tb.Metin(b.Al("urun_id")), ["miktar"] = Tb.Metin(b.Al("miktar")) } } : new List<Kayit>();
-    var (kalemler, uyarilar, on) = Hazirla(app, ust, Tb.Metin(b.Al("karekod")), satirlar);
+    var ust = Ust(app, cari.Id, MalKabulSayfasi.SayiyaCevir(Tb.Metin(b.Al("parsel_id"))), MalKabulSayfasi.SayiyaCevir(Tb.Metin(b.Al("recete_id"))), Tb.Metin(b.Al("takip", "nakit")), b.Al("doz_gerekce"));
+    var (kalemler, uyarilar, on) = Hazirla(app, ust, Tb.Metin(b.Al("karekod")), YazilanSatirlar(b));
     var kontrol = on.Kontrol;
 
     var tablo = Ui.Tablo([new("Ürün", false, "2*", 160), new("Lot", false), new("Karekod", true), new("Miktar", true), new("Birim fiyat", true), new("Tutar", true)],
