@@ -405,11 +405,11 @@ public static partial class Tb
         foreach (var k in kodlar)
         {
             var kayit = KarekodBul(app, k);
-            // Düzenlemede bu hareketin kendi karekodu eski lotta kayıtlı olabilir
+            // Düzenlemede bu hareketin kendi karekodu eski lotta (transferde eski hedef lotta) kayıtlı olabilir
             var esKayit = eski != null && kayit != null && kayit.Tam("hareket_id") == eski.Id;
-            // When editing, the movement's own codes are checked against the old lot and accepted
-            // whatever their status, since they were already moved by it.
-            if (kayit == null || kayit.Tam("lot_id") != (esKayit ? eski!.Tam("lot_id") : lot.Id)) throw new Hata($"Karekod bu lotta kayıtlı değil: {k}");
+            // When editing, the movement's own codes are checked against the old lot (for a transfer,
+            // its old target lot) and accepted whatever their status, since they were already moved by it.
+            if (kayit == null || kayit.Tam("lot_id") != (esKayit ? eski!.Tam(eski.Metin("tur") == "depo_transfer" ? "hedef_lot_id" : "lot_id") : lot.Id)) throw new Hata($"Karekod bu lotta kayıtlı değil: {k}");
             var d = kayit.Metin("durum");
             if (d is not ("stokta" or "iade_alindi") && !esKayit)
                 throw new Hata($"Karekod stokta değil ({(KarekodDurum.TryGetValue(d, out var dt) ? dt : d)}): {k}");

@@ -18,6 +18,10 @@ public class StokBildirimTest : Ortak
         Assert.Equal("sube", App.Bul("lot", hedef)!.Metin("depo"));
         Assert.Equal(2m, App.Bul("lot", hedef)!.Ondalik("kalan_miktar"));
         Assert.All(kodlar, k => Assert.Equal(hedef, Tb.KarekodBul(App, k)!.Tam("lot_id")));
+        // An edit of the coded transfer finds its own codes in the target lot and leaves them there.
+        App.Kaydet("stok_hareket", new Kayit { ["aciklama"] = "Şubeye" }, id);
+        Assert.Equal("Şubeye", App.Bul("stok_hareket", id)!.Metin("aciklama"));
+        Assert.All(kodlar, k => Assert.Equal(hedef, Tb.KarekodBul(App, k)!.Tam("lot_id")));
         App.Sil("stok_hareket", id);
         Assert.Null(App.Bul("lot", hedef));
         Assert.All(kodlar, k => Assert.Equal(lot, Tb.KarekodBul(App, k)!.Tam("lot_id")));
