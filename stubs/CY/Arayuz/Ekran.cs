@@ -86,7 +86,7 @@ public static class Ekran
     public static string DegerMetni(Uygulama app, string tablo, string alan, object? deger)
     {
         if (Cevir.NullVeyaBos(deger)) return "—";
-        if (Referans(app, tablo, alan) is { } refTablo && Cevir.SayisalMi(deger))
+        if (Cevir.SayisalMi(deger) && Referans(app, tablo, alan) is { } refTablo)
         {
             var ad = app.GorunumAdi(refTablo, Cevir.Tam(deger));
             return ad.Length > 0 ? ad : Cevir.Metin(deger);
