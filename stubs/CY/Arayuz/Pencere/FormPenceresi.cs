@@ -20,7 +20,6 @@ internal sealed class FormPenceresi : Window
     readonly long? _id;
     readonly Dictionary<string, string> _ilk;
     readonly Dictionary<string, Func<string>> _okuyucular = new(StringComparer.Ordinal);
-    readonly DataTable? _kalemler;
     readonly DataGrid? _kalemIzgarasi;
     readonly TextBlock _hata = new() { Foreground = Renkler.Kirmizi, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
 
@@ -57,7 +56,6 @@ internal sealed class FormPenceresi : Window
 
         if (app.TabloVar(tablo + "_kalem"))
         {
-            _kalemler = new DataTable();
             var izgaraK = _kalemIzgarasi = KalemIzgarasi(tablo + "_kalem", Ekran.KalemSutunlari(app, tablo), Ekran.FormKalemleri(app, tablo, id));
             var baslik = Ui.UstBaslik(app.Baslik("tablo", tablo + "_kalem"));
             baslik.Margin = new Thickness(0, 12, 0, 4);
@@ -125,7 +123,7 @@ internal sealed class FormPenceresi : Window
     /// <summary>The lines' grid: one text column per line column (a drop-down for a choice field), the line's id kept unseen; rows can be added and deleted.</summary>
     DataGrid KalemIzgarasi(string kalemTablo, List<string> sutunlar, List<Dictionary<string, string>> satirlar)
     {
-        var dt = _kalemler!;
+        var dt = new DataTable();
         foreach (var a in sutunlar.Append("id")) dt.Columns.Add(a, typeof(string));
         foreach (var satir in satirlar)
             dt.Rows.Add(dt.Columns.Cast<DataColumn>().Select(c => (object)satir.GetValueOrDefault(c.ColumnName, "")).ToArray());
@@ -153,9 +151,10 @@ internal sealed class FormPenceresi : Window
         var girilen = _okuyucular.ToDictionary(kv => kv.Key, kv => kv.Value());
         var veri = Ekran.FormKaydi(_ilk, girilen, _id == null);
         _kalemIzgarasi?.CommitEdit(DataGridEditingUnit.Row, true);
-        var kalemler = _kalemler == null ? null : Ekran.KalemKayitlari(_kalemler.Rows.Cast<DataRow>()
+        var dt = (_kalemIzgarasi?.ItemsSource as DataView)?.Table;
+        var kalemler = dt == null ? null : Ekran.KalemKayitlari(dt.Rows.Cast<DataRow>()
             .Where(r => r.RowState != DataRowState.Deleted)
-            .Select(r => _kalemler.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => r[c] as string ?? "")));
+            .Select(r => dt.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => r[c] as string ?? "")));
         try
         {
             KayitId = _app.Kaydet(_tablo, veri, _id, kalemler);
