@@ -124,6 +124,8 @@ public static partial class Tb
                     }
                     else
                     {
+                        // A package a later return took back from this sale stays returned.
+                        if (efsane.Metin("durum") == "iade_alindi" && efsane.Tam("satis_id") == id) continue;
                         if (efsane.Metin("durum") is not ("stokta" or "iade_alindi")) throw new Hata($"Ambalaj satılamaz: {kodSatiri}"); // iade edilip tekrar stoğa alınan ambalaj yeniden satılabilir
                         db.Sorgu("UPDATE `karekod` SET `durum` = 'satildi', `satis_id` = ? WHERE `id` = ?", id, efsane.Id);
                     }

@@ -71,8 +71,9 @@ namespace TarlaBayi
             else if (hedef != 0)
             {
                 // Movement types other than transfers must not keep a target lot. Clearing it here
-                // lets an edit from a transfer to another type drop the old link.
+                // (and in hedef) lets an edit from a transfer to another type drop the old link.
                 db.Guncelle("stok_hareket", new Kayit { ["hedef_lot_id"] = null }, id);
+                hedef = 0;
             }
 
             // Maps the movement type to the karekod state it leaves behind. A null result means

@@ -305,10 +305,8 @@ public static partial class TbTestler
             }
             finally
             {
-                // If no user was signed in before, there is nothing to restore and the sales role
-                // stays active.
-                if (yonetici is not null)
-                    app.Kimlik.OturumAc(yonetici);
+                // If no user was signed in before, the session is closed again.
+                app.Kimlik.OturumAc(yonetici);
             }
             // Yönetici aynı satışı girebilir; kayıt risk onayı işaretini taşır.
             var rSat = app.Kaydet("satis", Satis(), kalemler: new[] { Kalem(uid, 2m, 1000) }, sessiz: Sessiz);

@@ -11,6 +11,14 @@ public class BaslangicTest : Ortak
     public void OzTest(string ad) => Assert.Null(Baslat.TestCalistir(Sektor, D, ad));
 
     [Fact]
+    public void RiskTestiOturumsuzBaslarVeBiter()
+    {
+        App.Kimlik.OturumAc(null);
+        D.Testler.First(t => t.Ad.StartsWith("Risk limiti")).F(App);
+        Assert.Null(App.Kimlik.Kullanici);
+    }
+
+    [Fact]
     public void TestAnahtari() => Assert.Equal(0, Giris.Main(["--test"]));
 
     [Fact]

@@ -51,6 +51,17 @@ public class HizliSatisTest : Ortak
     }
 
     [Fact]
+    public void OtomatikKarekodOkutulaniAtlar()
+    {
+        // The package first in FEFO order is scanned; a row of one more takes the next package.
+        var urun = Id("urun", "ad", "Tebuzol%");
+        var ilk = App.Db.DegerMetin("SELECT kr.`karekod` FROM `karekod` kr JOIN `lot` l ON l.`id` = kr.`lot_id` WHERE kr.`urun_id` = ? AND kr.`durum` = 'stokta' AND COALESCE(l.`bloke`, 0) = 0 AND l.`skt` >= ? ORDER BY l.`skt`, l.`id`, kr.`id` LIMIT 1", urun, Tr.Bugun())!;
+        var (kalemler, uyarilar) = Tb.HizliKalemler(App, [ilk], [new Kayit { ["urun_id"] = urun, ["miktar"] = 1 }], Tr.Bugun(), true);
+        Assert.Empty(uyarilar);
+        Assert.Equal(2, kalemler.Sum(k => Tb.Satirlar(k["karekodlar"]).Count));
+    }
+
+    [Fact]
     public void HataliSatisKaydedilmez()
     {
         var ust = HizliSatisSayfasi.Ust(App, Id("cari", "unvan", "Hüseyin Aksoy"), null, null, "nakit");

@@ -18,6 +18,9 @@ public class SatisTest : Ortak
         Assert.Equal(lotOnce + 1, App.Bul("lot", kr.Tam("lot_id"))!.Ondalik("kalan_miktar"));
         Assert.Equal(bakiyeOnce - 120, Tb.CariBakiye(App, kr.Tam("cari_id")));
         Assert.Equal(120m, App.Bul("satis", iade)!.Ondalik("genel_toplam"));
+        // An edit of the original sale leaves the package it lost to the return taken back.
+        App.Kaydet("satis", new Kayit { ["notlar"] = "Düzeltme" }, kr.Tam("satis_id"));
+        Assert.Equal("iade_alindi", App.Bul("karekod", kr.Id)!.Metin("durum"));
     }
 
     [Fact]

@@ -22,6 +22,9 @@ public class StokBildirimTest : Ortak
         App.Kaydet("stok_hareket", new Kayit { ["aciklama"] = "Şubeye" }, id);
         Assert.Equal("Şubeye", App.Bul("stok_hareket", id)!.Metin("aciklama"));
         Assert.All(kodlar, k => Assert.Equal(hedef, Tb.KarekodBul(App, k)!.Tam("lot_id")));
+        // Turned into another movement type, the transfer's own target lot is removed.
+        App.Kaydet("stok_hareket", new Kayit { ["tur"] = "tedarikciye_iade" }, id);
+        Assert.Null(App.Bul("lot", hedef));
         App.Sil("stok_hareket", id);
         Assert.Null(App.Bul("lot", hedef));
         Assert.All(kodlar, k => Assert.Equal(lot, Tb.KarekodBul(App, k)!.Tam("lot_id")));

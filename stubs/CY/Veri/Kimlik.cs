@@ -12,7 +12,7 @@ public class Kimlik
 
     public bool Yonetici => Rol == "yonetici";
 
-    public void OturumAc(Kayit kullanici) => Kullanici = kullanici;
+    public void OturumAc(Kayit? kullanici) => Kullanici = kullanici;
 
     /// <summary>The stand-in grants every permission.</summary>
     public bool Izin(string tablo, string islem) => true;
