@@ -404,8 +404,8 @@ public static partial class Tb
                 var gerekli = (long)Math.Ceiling(toplam);
                 var stok = db.Satirlar("SELECT kr.`karekod`, kr.`lot_id` FROM `karekod` kr JOIN `lot` l ON l.`id` = kr.`lot_id` " +
                                        "WHERE kr.`urun_id` = ? AND kr.`durum` IN ('stokta', 'iade_alindi') AND COALESCE(l.`bloke`, 0) = 0 " +
-                                       "AND (l.`skt` IS NULL OR l.`skt` >= ?) ORDER BY CASE WHEN l.`skt` IS NULL THEN 1 ELSE 0 END, l.`skt`, l.`id`, kr.`id`",
-                                       urunId, tarih).Where(k => !gorulen.Contains(k.Metin("karekod"))).Take((int)gerekli).ToList();
+                                       "AND (l.`skt` IS NULL OR l.`skt` >= ?) ORDER BY CASE WHEN l.`skt` IS NULL THEN 1 ELSE 0 END, l.`skt`, l.`id`, kr.`id` " +
+                                       "LIMIT " + (gerekli + gorulen.Count).ToString(Inv), urunId, tarih).Where(k => !gorulen.Contains(k.Metin("karekod"))).Take((int)gerekli).ToList();
                 if (stok.Count < gerekli) { uyarilar.Add(urun.Metin("ad") + ": stokta yeterli karekodlu ambalaj yok."); continue; }
                 foreach (var k in stok)
                 {
