@@ -223,38 +223,37 @@ public static partial class Tb
     public static long? BildirimYaz(Uygulama app, string sistem, string islem, string kaynakTur, long kaynakId,
         long? cariId, long karekod, decimal miktar, string aciklama = "", string? miladZaman = null)
     {
-        var var = app.Db.Satir(@"SELECT * FROM `bildirim`
+        var son = app.Db.Satir(@"SELECT * FROM `bildirim`
             WHERE `sistem` = ? AND `islem` = ? AND `kaynak_tur` = ? AND `kaynak_id` = ? ORDER BY `id` DESC LIMIT 1",
             sistem, islem, kaynakTur, kaynakId);
         // A request with no quantity and no codes means the source no longer owes a notification.
         // Such a request cancels an open one and never creates a new one.
-        var sayi = miktar <= 0m && karekod <= 0;
-        var secenek = new KaydetSecenek { Sessiz = true, Denetim = false };
+        var gerekmez = miktar <= 0m && karekod <= 0;
         // Only the latest notification for the source is considered. While it is still pending or
         // failed, it is rewritten in place, so the ministry never receives two for one movement.
-        if (var is not null && var.Metin("durum") is "bekliyor" or "hata")
+        if (son is not null && son.Metin("durum") is "bekliyor" or "hata")
         {
             app.Kaydet("bildirim",
-                sayi ? new Kayit { ["durum"] = "iptal" }
+                gerekmez ? new Kayit { ["durum"] = "iptal" }
                      : new Kayit { ["karekod_sayisi"] = karekod, ["miktar"] = miktar, ["cari_id"] = cariId },
-                var.Id, null, secenek);
-            return var.Id;
+                son.Id, null, SistemYazimi);
+            return son.Id;
         }
         // When the latest one was already exported or approved with the same figures, it is
         // returned unchanged. The 0.001 tolerance keeps rounding noise from opening a duplicate.
-        if (var is not null && var.Metin("durum") != "iptal"
-            && Math.Abs(var.Ondalik("miktar") - miktar) < 0.001m && var.Tam("karekod_sayisi") == karekod)
-            return var.Id;
+        if (son is not null && son.Metin("durum") != "iptal"
+            && Math.Abs(son.Ondalik("miktar") - miktar) < 0.001m && son.Tam("karekod_sayisi") == karekod)
+            return son.Id;
         // The figures changed after the last one left, so a new notification is opened below.
         // Nothing owed and nothing open means nothing to write.
-        if (sayi) return null;
+        if (gerekmez) return null;
         var d = string.IsNullOrEmpty(miladZaman) ? Tr.Simdi() : miladZaman!;
         return app.Kaydet("bildirim", new Kayit
         {
             ["sistem"] = sistem, ["islem"] = islem, ["kaynak_tur"] = kaynakTur, ["kaynak_id"] = kaynakId,
             ["cari_id"] = cariId, ["karekod_sayisi"] = karekod, ["miktar"] = miktar,
             ["olusma_zamani"] = d, ["durum"] = "bekliyor", ["aciklama"] = aciklama.Length > 0 ? aciklama : null
-        }, null, null, secenek);
+        }, null, null, SistemYazimi);
     }
 
     /// <summary>
@@ -267,7 +266,7 @@ public static partial class Tb
         // The source type is checked against KaynakTablolari before it is placed into the table
         // name of the query further down. Any other value, or a zero id, exits without changes.
         if (kaynakTur is null || !KaynakTablolari.Contains(kaynakTur) || id == 0) return;
-        var durumlar = ((List<object>)app.Db.Kolon("SELECT `durum` FROM `bildirim` WHERE `kaynak_tur` = ? AND `kaynak_id` = ? AND `durum` <> 'iptal'", kaynakTur, id)!)
+        var durumlar = app.Db.Kolon("SELECT `durum` FROM `bildirim` WHERE `kaynak_tur` = ? AND `kaynak_id` = ? AND `durum` <> 'iptal'", kaynakTur, id)
             .Select(Cevir.Metin).ToList();
         // Precedence is: any error gives "hata", then anything not approved gives "bekliyor". One
         // failed notification therefore marks the whole source as failed, even if others are
@@ -292,11 +291,11 @@ public static partial class Tb
     public static (string Etiket, string Renk)? SureRozet(Kayit b)
     {
         if (b.Metin("durum") is not ("bekliyor" or "hata") || b.Bos("son_gonderim_siniri")) return null;
-        var siniriTutan = Cevir.Tarih(b["son_gonderim_siniri"]);
-        if (siniriTutan is null) return null;
+        var sinir = Cevir.Tarih(b["son_gonderim_siniri"]);
+        if (sinir is null) return null;
         // Example: a limit 10 hours ahead gives "10 sa kaldı" in yellow, 30 hours ahead gives
         // green. A limit 3 hours past gives "Süre aşıldı (3 sa)" in red.
-        var saat = (decimal)(siniriTutan.Value - Saat.Simdi).TotalHours;
+        var saat = (decimal)(sinir.Value - Saat.Simdi).TotalHours;
         return saat < 0
             ? ($"Süre aşıldı ({Tr.SayiBicim(Math.Abs(saat), 0)} sa)", "kirmizi")
             : ($"{Tr.SayiBicim(saat, 0)} sa kaldı", saat <= 12 ? "sari" : "yesil");

@@ -93,8 +93,8 @@ public static partial class Tb
                 uyarilar.Add("Reçete farklı bir parsel için yazılmış.");
         }
         var skt = AyarTam(app, "skt_uyari_gun", 30);
-        var receteAraci = new Dictionary<long, decimal>();   // reçeteli ürün → bu satıştaki miktar
-        var parselAraci = new Dictionary<long, decimal>();   // ürüne göre bu satıştaki toplam miktar
+        var receteliMiktar = new Dictionary<long, decimal>();   // reçeteli ürün → bu satıştaki miktar
+        var urunMiktar = new Dictionary<long, decimal>();   // ürüne göre bu satıştaki toplam miktar
         // Aynı ambalaj (karekod) aynı satışa tek kez girer:
         var karekodlar = new HashSet<string>();
 
@@ -216,12 +216,12 @@ public static partial class Tb
                             Tr.SayiKisa(maxIsk) + ") aşıyor; yönetici onayı gerekir.");
 
             if (Receteli(app, urun))
-                receteAraci[urun.Id] = receteAraci.GetValueOrDefault(urun.Id) + miktar;
-            parselAraci[urun.Id] = parselAraci.GetValueOrDefault(urun.Id) + miktar;
+                receteliMiktar[urun.Id] = receteliMiktar.GetValueOrDefault(urun.Id) + miktar;
+            urunMiktar[urun.Id] = urunMiktar.GetValueOrDefault(urun.Id) + miktar;
         }
         if (iade) return k;
 
-        foreach (var (urunId, miktarOncekiler) in receteAraci)
+        foreach (var (urunId, istenen) in receteliMiktar)
         {
             var urun = app.Bul("urun", urunId);
             if (recete == null)
@@ -235,14 +235,14 @@ public static partial class Tb
             // prescription has already sold. A new sale passes 0.
             var kalan = Yuvarla(rk.Ondalik("recete_miktar") - ReceteSatilan(app, recete.Id, urunId, haricId ?? 0), 3);
             // The small tolerance absorbs rounding noise at three decimals.
-            if (miktarOncekiler > kalan + 0.0001m)
+            if (istenen > kalan + 0.0001m)
                 hatalar.Add(urun.Metin("ad") + ": reçete bakiyesi yetersiz — reçetede kalan " +
-                            Tr.SayiKisa(kalan, 3) + ", istenen " + Tr.SayiKisa(miktarOncekiler, 3) + " ambalaj.");
+                            Tr.SayiKisa(kalan, 3) + ", istenen " + Tr.SayiKisa(istenen, 3) + " ambalaj.");
         }
 
         if (parsel != null)
         {
-            foreach (var (urunId, miktar) in parselAraci)
+            foreach (var (urunId, miktar) in urunMiktar)
             {
                 var urun = app.Bul("urun", urunId);
                 var doz = UrunDoz(app, urunId, parsel.Metin("ekili_urun"));
@@ -336,7 +336,7 @@ public static partial class Tb
         // Groups are keyed by "urunId:lotId", so every unit of the same product and lot, whether
         // scanned or allocated, merges into one line whose quantity is the unit count.
         var gruplar = new Dictionary<string, HizliGrup>();            // (urun,lot) = aynı ambalajlar tek satır
-        void karekodSat(long urunId, long lotId, decimal miktar, string karekod)
+        void grubaEkle(long urunId, long lotId, decimal miktar, string karekod)
         {
             var anahtar = urunId + ":" + lotId;
             if (!gruplar.TryGetValue(anahtar, out var g)) gruplar[anahtar] = g = new HizliGrup(urunId, lotId);
@@ -363,7 +363,7 @@ public static partial class Tb
                 if (durum != "stokta" && durum != "iade_alindi")
                     uyarilar.Add(kod + ": ambalaj " + Tr.TrKucuk(KarekodDurum.TryGetValue(durum, out var da) ? da : durum) + " durumunda; tekrar satılamaz.");
                 else
-                    karekodSat(kr.Tam("urun_id"), kr.Tam("lot_id"), 1, kr.Metin("karekod"));
+                    grubaEkle(kr.Tam("urun_id"), kr.Tam("lot_id"), 1, kr.Metin("karekod"));
             }
             else
             {
@@ -412,7 +412,7 @@ public static partial class Tb
                     // Each auto-picked package is recorded as seen so that a later product or scan
                     // in this sale cannot pick it again.
                     gorulen.Add(k.Metin("karekod"));
-                    karekodSat(urunId, k.Tam("lot_id"), 1, k.Metin("karekod"));
+                    grubaEkle(urunId, k.Tam("lot_id"), 1, k.Metin("karekod"));
                 }
             }
             else
@@ -424,7 +424,7 @@ public static partial class Tb
                     uyarilar.Add(urun.Metin("ad") + ": satılabilir stok yetersiz (SKT'si geçmemiş stok " + Tr.SayiKisa(SatilabilirStok(app, urunId)) + " ambalaj).");
                 else
                     foreach (var (lot, miktar) in dag)
-                        karekodSat(urunId, lot, miktar, null);
+                        grubaEkle(urunId, lot, miktar, null);
             }
         }
         foreach (var g in gruplar.Values)

@@ -97,7 +97,7 @@ public static partial class Tb
         // return, before the lines are read again.
         db.Sorgu("UPDATE `karekod` SET `durum` = 'satildi', `iade_satis_id` = NULL WHERE `iade_satis_id` = ? AND `durum` = 'iade_alindi'", id);
 
-        var pRecete = s.Bos("parsel_id") ? null : app.Bul("parsel", s.Tam("parsel_id"));
+        var parsel = s.Bos("parsel_id") ? null : app.Bul("parsel", s.Tam("parsel_id"));
         var iadeMi = s.Metin("tur") == "iade";
         if (s.Bos("iptal"))
             foreach (var k in app.Kalemler("satis", id))
@@ -110,24 +110,24 @@ public static partial class Tb
                 List<string> kod = new();
                 foreach (var kodSatiri in Satirlar(k["karekodlar"]))
                 {
-                    var efsane = KarekodBul(app, kodSatiri) ?? throw new Hata($"Karekod bulunamadı: {kodSatiri}");
-                    kod.Add(efsane.Metin("karekod"));
+                    var kr = KarekodBul(app, kodSatiri) ?? throw new Hata($"Karekod bulunamadı: {kodSatiri}");
+                    kod.Add(kr.Metin("karekod"));
                     // The first package with a lot fills the lot only when the line has none;
                     // later packages do not override it, and a zero lot id counts as none.
-                    lotId ??= efsane.Tam("lot_id") != 0 ? efsane.Tam("lot_id") : null;
+                    lotId ??= kr.Tam("lot_id") != 0 ? kr.Tam("lot_id") : null;
                     if (iadeMi)
                     {
                         // A return may take back only a package that is currently sold; anything
                         // else stops the whole save.
-                        if (efsane.Metin("durum") != "satildi") throw new Hata($"İade alınacak ambalaj satılmış görünmüyor: {kodSatiri}");
-                        db.Sorgu("UPDATE `karekod` SET `durum` = 'iade_alindi', `iade_satis_id` = ? WHERE `id` = ?", id, efsane.Id);
+                        if (kr.Metin("durum") != "satildi") throw new Hata($"İade alınacak ambalaj satılmış görünmüyor: {kodSatiri}");
+                        db.Sorgu("UPDATE `karekod` SET `durum` = 'iade_alindi', `iade_satis_id` = ? WHERE `id` = ?", id, kr.Id);
                     }
                     else
                     {
                         // A package a later return took back from this sale stays returned.
-                        if (efsane.Metin("durum") == "iade_alindi" && efsane.Tam("satis_id") == id) continue;
-                        if (efsane.Metin("durum") is not ("stokta" or "iade_alindi")) throw new Hata($"Ambalaj satılamaz: {kodSatiri}"); // iade edilip tekrar stoğa alınan ambalaj yeniden satılabilir
-                        db.Sorgu("UPDATE `karekod` SET `durum` = 'satildi', `satis_id` = ? WHERE `id` = ?", id, efsane.Id);
+                        if (kr.Metin("durum") == "iade_alindi" && kr.Tam("satis_id") == id) continue;
+                        if (kr.Metin("durum") is not ("stokta" or "iade_alindi")) throw new Hata($"Ambalaj satılamaz: {kodSatiri}"); // iade edilip tekrar stoğa alınan ambalaj yeniden satılabilir
+                        db.Sorgu("UPDATE `karekod` SET `durum` = 'satildi', `satis_id` = ? WHERE `id` = ?", id, kr.Id);
                     }
                 }
 
@@ -150,11 +150,11 @@ public static partial class Tb
                 }
 
                 // Reçete: parseldeki ekili ürüne göre doz kuralı
-                var rKural = pRecete != null ? UrunDoz(app, urun.Id, pRecete.Metin("ekili_urun")) : null;
+                var dozKurali = parsel != null ? UrunDoz(app, urun.Id, parsel.Metin("ekili_urun")) : null;
 
                 // QR codes are stored in the key form returned by KarekodBul, one per line, and
                 // null when the line has none.
-                db.Guncelle("satis_kalem", new Kayit { ["lot_id"] = lotId, ["karekodlar"] = kod.Count > 0 ? string.Join("\n", kod) : null, ["bekleme_suresi_gun"] = rKural?.Tam("bekleme_suresi_gun"), ["onerilen"] = rKural != null ? DozOnerisi(pRecete!, urun, rKural).Ambalaj : null }, k.Id);
+                db.Guncelle("satis_kalem", new Kayit { ["lot_id"] = lotId, ["karekodlar"] = kod.Count > 0 ? string.Join("\n", kod) : null, ["bekleme_suresi_gun"] = dozKurali?.Tam("bekleme_suresi_gun"), ["onerilen"] = dozKurali != null ? DozOnerisi(parsel!, urun, dozKurali).Ambalaj : null }, k.Id);
             }
 
         // Etkilenen lotlar (eski ∪ yeni) ve reçete (eski ∪ yeni) yeniden dağıtılır
@@ -196,7 +196,6 @@ public static partial class Tb
         }
         var yon = s.Metin("tur") == "iade" ? "iade" : "satis";
         var zaman = Zaman(s["tarih"]);
-        var sessiz = new KaydetSecenek { Sessiz = true, Denetim = false };
         foreach (var sistem in new[] { "BKUTS", "GTS" })
         {
             if (!s.Bos("iptal"))
@@ -207,7 +206,7 @@ public static partial class Tb
                 if (onceki != null)
                 {
                     if (onceki.Metin("durum") is "bekliyor" or "hata")
-                        app.Kaydet("bildirim", new Kayit { ["durum"] = "iptal" }, onceki.Id, null, sessiz);
+                        app.Kaydet("bildirim", new Kayit { ["durum"] = "iptal" }, onceki.Id, null, SistemYazimi);
                     else if (onceki.Metin("durum") != "iptal")
                         BildirimYaz(app, sistem, "satis_iptal", "satis", id, s.Tam("cari_id"), onceki.Tam("karekod_sayisi"), onceki.Ondalik("miktar"), $"İptal nedeni: {Metin(s["iptal_nedeni"])}");
                 }
@@ -251,8 +250,8 @@ public static partial class Tb
     /// <summary>Gönderilmeden hemen önce. Alış faturası çiftçi ya da muhafaza deposu cariden yapılamaz.</summary>
     public static Kayit AlisOnce(Kayit a, Uygulama app)
     {
-        var ded = a.Bos("tedarikci_id") ? null : app.Bul("cari", a.Tam("tedarikci_id"));
-        if (ded != null && (ded.Metin("tur") is "ciftci" or "muhafaza_deposu"))
+        var tedarikci = a.Bos("tedarikci_id") ? null : app.Bul("cari", a.Tam("tedarikci_id"));
+        if (tedarikci != null && (tedarikci.Metin("tur") is "ciftci" or "muhafaza_deposu"))
             throw new Hata("Alış faturası tedarikçi ya da toptancı cariden yapılır.");
         return a;
     }
@@ -261,7 +260,7 @@ public static partial class Tb
     public static void AlisSonra(Kayit a, Uygulama app)
     {
         var db = app.Db; var id = a.Id;
-        var malKalemi = new List<long>();
+        var kalemLotlari = new List<long>();
         foreach (var k in app.Kalemler("alis", id))
         {
             var urun = k.Bos("urun_id") ? null : app.Bul("urun", k.Tam("urun_id"));
@@ -282,12 +281,12 @@ public static partial class Tb
                 lotId = app.Kaydet("lot", veri, null, null, SistemYazimi);
                 db.Guncelle("alis_kalem", new Kayit { ["lot_id"] = lotId }, k.Id); // düzenlemede aynı lot kalır
             }
-            malKalemi.Add(lotId);
+            kalemLotlari.Add(lotId);
             db.Guncelle("urun", new Kayit { ["son_alis_fiyati"] = Yuvarla(net, 2) }, urun.Id);
         }
         // Artık bu alışın kaleminde olmayan ve hedef lot olarak harekette geçmeyen lotlar silinir
         foreach (var lid in db.KolonTam("SELECT `id` FROM `lot` WHERE `alis_id` = ? AND `id` NOT IN (SELECT `hedef_lot_id` FROM `stok_hareket` WHERE `hedef_lot_id` IS NOT NULL)", id))
-            if (!malKalemi.Contains(lid)) app.Sil("lot", lid);
+            if (!kalemLotlari.Contains(lid)) app.Sil("lot", lid);
 
         AlisKarekodGuncelle(app, id);
     }
@@ -313,9 +312,8 @@ public static partial class Tb
         {
             var urun = k.Bos("urun_id") ? null : app.Bul("urun", k.Tam("urun_id"));
             if (urun == null || urun.Bos("karekod_takibi")) continue;
-            // Expected scans are the line quantity rounded to whole packages; e.g. 2.5 counts as 3
-            // under Math.Round's default banker's rounding only if it is 3.5, since 2.5 rounds to
-            // 2.
+            // Expected scans are the line quantity rounded to whole packages; e.g. 2.5 counts as 3,
+            // since Yuvarla rounds halves away from zero.
             okutulacak += (long)Yuvarla(k.Ondalik("miktar"), 0);                     // ambalaj adedi
             var sistem = BildirimSistemi(urun);
             if (sistem != null) sistemToplam[sistem] = sistemToplam.GetValueOrDefault(sistem) + k.Ondalik("miktar");
@@ -324,9 +322,9 @@ public static partial class Tb
         db.Guncelle("alis", new Kayit { ["beklenen_karekod"] = okutulacak, ["okutulan_karekod"] = okutulan }, alisId);
 
         var tedarikciId = alis.Tam("tedarikci_id");
-        foreach (var (sistem, islem) in new[] { ("BKUTS", "bku"), ("GTS", "gubre") })
+        foreach (var (sistem, urunTur) in new[] { ("BKUTS", "bku"), ("GTS", "gubre") })
         {
-            var adet = db.DegerTam("SELECT COUNT(*) FROM `karekod` kr JOIN `urun` u ON u.`id` = kr.`urun_id` WHERE kr.`alis_id` = ? AND u.`tur` = ?", alisId, islem);
+            var adet = db.DegerTam("SELECT COUNT(*) FROM `karekod` kr JOIN `urun` u ON u.`id` = kr.`urun_id` WHERE kr.`alis_id` = ? AND u.`tur` = ?", alisId, urunTur);
             BildirimYaz(app, sistem, "mal_alim", "alis", alisId, tedarikciId, adet, sistemToplam.GetValueOrDefault(sistem), miladZaman: Zaman(alis["fatura_tarihi"]));
         }
         KaynakBildirimDurumu(app, "alis", alisId);

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
+using System.Text.RegularExpressions;
 using CY.Veri;
 
 namespace TarlaBayi
@@ -323,8 +322,8 @@ namespace TarlaBayi
                 }
                 if (Cevir.NullVeyaBos(u["doz_dekar"]))
                 {
-                    decimal suNo = doz.Ondalik("su_miktari_lt_da");
-                    var suMik = suNo != 0 ? suNo : 100m;
+                    decimal suMiktari = doz.Ondalik("su_miktari_lt_da");
+                    var suMik = suMiktari != 0 ? suMiktari : 100m;
                     var birim = doz.Metin("doz_birim");
                     // Per-100-litre doses are converted to per-decare doses using the water
                     // volume. Example: 150 ml/100 lt at 60 lt/da gives 90 ml/da. With no water
@@ -390,7 +389,7 @@ namespace TarlaBayi
                 return Cevir.Ondalik(x);
             }
             var s = Cevir.Metin(x).Trim().Replace(',', '.');
-            var m = System.Text.RegularExpressions.Regex.Match(s, @"^[+-]?(\d+(\.\d*)?|\.\d+)");
+            var m = Regex.Match(s, @"^[+-]?(\d+(\.\d*)?|\.\d+)");
             return m.Success && decimal.TryParse(m.Value, System.Globalization.NumberStyles.Float, Inv, out var v) ? v : 0m;
         }
         #endregion
@@ -407,7 +406,7 @@ namespace TarlaBayi
             _bellek != null && _bellek.Remove(anahtar, out var d) ? d as T : null;
 
         public static List<string> Satirlar(object metin) =>
-            System.Text.RegularExpressions.Regex.Split(Metin(metin), @"[\r\n;,]+")
+            Regex.Split(Metin(metin), @"[\r\n;,]+")
             .Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
 
         public static object Ayar(Uygulama app, string k, object v = null)
@@ -428,7 +427,7 @@ namespace TarlaBayi
         {
             var g = Gun(tarih);
             // A past or future day is stamped at 17:00:00, while today uses the current time.
-            return g.Length == 0 || g == CY.Veri.Tr.Bugun() ? CY.Veri.Tr.Simdi() : g + " 17:00:00";
+            return g.Length == 0 || g == Tr.Bugun() ? Tr.Simdi() : g + " 17:00:00";
         }
         #endregion
 
@@ -436,7 +435,7 @@ namespace TarlaBayi
         /// <summary>Ürün barkodunu GTIN-14 biçimine çevirir.</summary>
         public static string Gtin(string g)
         {
-            string ham = System.Text.RegularExpressions.Regex.Replace(g ?? string.Empty, @"\D", string.Empty);
+            string ham = Regex.Replace(g ?? string.Empty, @"\D", string.Empty);
             // Longer than 14 digits: the digits are returned unchanged, not padded. With no digits
             // the result is null.
             if (ham.Length == 0 || ham.Length > 14)
@@ -463,12 +462,12 @@ namespace TarlaBayi
             var tespitler = new Dictionary<string, string>();
             if (kod.Contains('('))
             {
-                foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(kod, @"\((\d{2,4})\)([^(]*)"))
+                foreach (Match m in Regex.Matches(kod, @"\((\d{2,4})\)([^(]*)"))
                 {
                     tespitler[m.Groups[1].Value] = m.Groups[2].Value.Trim();
                 }
             }
-            else if (System.Text.RegularExpressions.Regex.IsMatch(kod, @"^01\d{14}"))
+            else if (Regex.IsMatch(kod, @"^01\d{14}"))
             {
                 string geri = kod;
                 int emniyet = 0;
@@ -490,7 +489,7 @@ namespace TarlaBayi
                     else break;
                 }
             }
-            else if (System.Text.RegularExpressions.Regex.IsMatch(kod, @"^\d{8,14}$"))
+            else if (Regex.IsMatch(kod, @"^\d{8,14}$"))
             {
                 // A bare 8–14 digit number is treated as a product barcode with no serial.
                 return new KarekodBilgi(Gtin(kod), null, null, null, false);
@@ -504,7 +503,7 @@ namespace TarlaBayi
             string son = null;
             if (tespitler.TryGetValue("17", out var tarih) && tarih.Length > 0)
             {
-                var m = System.Text.RegularExpressions.Regex.Match(tarih, @"^(\d{2})(\d{2})(\d{2})$");
+                var m = Regex.Match(tarih, @"^(\d{2})(\d{2})(\d{2})$");
                 if (m.Success)
                 {
                     int yil = 2000 + int.Parse(m.Groups[1].Value, Inv), ay = int.Parse(m.Groups[2].Value, Inv);
@@ -534,12 +533,12 @@ namespace TarlaBayi
             app.Db.Satir("SELECT * FROM `karekod` WHERE `karekod` = ?", KarekodAnahtar(kod));
         #endregion
 
-        #region Fiziri / reçetenin çekirdeği
+        #region Bildirim sistemi / reçete ve doz
         public static string BildirimSistemi(Kayit urun) => urun.Bos("karekod_takibi") ? null
             : urun.Metin("tur") == "bku" ? "BKUTS" : urun.Metin("tur") == "gubre" ? "GTS" : null;
 
         public static List<string> ReceteliEtkenler(Uygulama app) =>
-            System.Text.RegularExpressions.Regex.Split(Cevir.Metin(Ayar(app, "recete_etkenler", string.Empty)), "[\r\n,;]+")
+            Regex.Split(Cevir.Metin(Ayar(app, "recete_etkenler", string.Empty)), "[\r\n,;]+")
             .Select(e => Tr.TrKucuk(e.Trim())).Where(e => e.Length > 0).ToList();
 
         public static bool Receteli(Uygulama app, Kayit urun)
@@ -587,7 +586,7 @@ WHERE s.`recete_id` = ? AND k.`urun_id` = ? AND COALESCE(s.`iptal`, 0) = 0 AND s
             // The order matters: cancelled, then completed, then expired, then partial.
             string durum = !r.Bos("iptal") ? "iptal"
                 : satilanToplam > 0 && kalanToplam <= 0.0001m ? "tamamlandi"
-                : !r.Bos("gecerlilik_bitis") && Kars(Gun(r["gecerlilik_bitis"]), CY.Veri.Tr.Bugun()) < 0 ? "suresi_doldu"
+                : !r.Bos("gecerlilik_bitis") && Kars(Gun(r["gecerlilik_bitis"]), Tr.Bugun()) < 0 ? "suresi_doldu"
                 : satilanToplam > 0 ? "kismi" : "acik";
             app.Db.Guncelle("recete", new Kayit { ["durum"] = durum }, receteId);
         }
@@ -599,20 +598,20 @@ WHERE s.`recete_id` = ? AND k.`urun_id` = ? AND COALESCE(s.`iptal`, 0) = 0 AND s
         /// <summary>Dönüm rakamıyla ürün dozu yan yana; ambalaj üst değere kadar yukarı yuvarlanır.</summary>
         public static DozOneri DozOnerisi(Kayit parsel, Kayit urun, Kayit doz)
         {
-            decimal alan = parsel.Ondalik("alan_dekar"), doz1 = doz.Ondalik("doz");
+            decimal alan = parsel.Ondalik("alan_dekar"), dozDegeri = doz.Ondalik("doz");
             // At least one application is counted even if the maximum is 0.
             long uygSayi = Math.Max(1, doz.Tam("uygulama_sayisi_max"));
             string birim = doz.Bos("doz_birim") ? "ml_da" : doz.Metin("doz_birim");
-            decimal suNo = doz.Ondalik("su_miktari_lt_da");
-            decimal suda100 = suNo != 0 ? suNo : 100m;
+            decimal suMiktari = doz.Ondalik("su_miktari_lt_da");
+            decimal suda100 = suMiktari != 0 ? suMiktari : 100m;
             // Per-decare kg doses are scaled to grams, so that topluMl is always in ml or g.
-            decimal topluMl = (birim == "ml_100lt" || birim == "g_100lt") ? alan * suda100 / 100m * doz1 * uygSayi
-                : birim == "kg_da" ? alan * doz1 * uygSayi * 1000m : alan * doz1 * uygSayi;
-            string birimKnv = birim == "ml_da" || birim == "ml_100lt" ? "ml" : "g";
-            string ding = urun.Bos("birim") ? "lt" : urun.Metin("birim");
+            decimal topluMl = (birim == "ml_100lt" || birim == "g_100lt") ? alan * suda100 / 100m * dozDegeri * uygSayi
+                : birim == "kg_da" ? alan * dozDegeri * uygSayi * 1000m : alan * dozDegeri * uygSayi;
+            string temelBirim = birim == "ml_da" || birim == "ml_100lt" ? "ml" : "g";
+            string urunBirim = urun.Bos("birim") ? "lt" : urun.Metin("birim");
             // The total is converted to lt or kg unless the product is sold in ml or g.
-            decimal topluDeger = (ding == "ml" || ding == "g") ? topluMl : topluMl / 1000m;
-            string hedefBirim = (ding == "ml" || ding == "g" || ding == "lt" || ding == "kg") ? ding : birimKnv == "ml" ? "lt" : "kg";
+            decimal topluDeger = (urunBirim == "ml" || urunBirim == "g") ? topluMl : topluMl / 1000m;
+            string hedefBirim = (urunBirim == "ml" || urunBirim == "g" || urunBirim == "lt" || urunBirim == "kg") ? urunBirim : temelBirim == "ml" ? "lt" : "kg";
 
             decimal amb = urun.Ondalik("ambalaj_miktar");
             decimal ambMik = amb != 0 ? amb : 1m;
@@ -621,7 +620,7 @@ WHERE s.`recete_id` = ? AND k.`urun_id` = ? AND COALESCE(s.`iptal`, 0) = 0 AND s
             long ambOneri = (long)Math.Ceiling(Yuvarla(topluDeger / ambMik, 6));
 
             string dozGoster = DozBirimMetni.TryGetValue(birim, out var birimMetni) ? birimMetni : birim;
-            string aciklama = Tr.SayiKisa(alan, 2) + " da × " + Tr.SayiKisa(doz1, 3) + " " + dozGoster
+            string aciklama = Tr.SayiKisa(alan, 2) + " da × " + Tr.SayiKisa(dozDegeri, 3) + " " + dozGoster
                 + (birim == "ml_100lt" || birim == "g_100lt" ? " (" + Tr.SayiKisa(suda100, 0) + " lt su/da)" : string.Empty)
                 + " × " + uygSayi.ToString(Inv) + " uygulama = "
                 + Tr.SayiKisa(topluDeger, 3) + " " + hedefBirim + " → " + ambOneri.ToString(Inv) + " ambalaj";

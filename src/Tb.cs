@@ -82,7 +82,7 @@ namespace TarlaBayi
       // The list is sorted by due date, so the first overdue item is the oldest one.
       foreach (var b in AcikBorclar(app, cariId))
       {
-        if (Kars(b.Vade, t) < 0) return CY.Veri.Tr.GunFarki(b.Vade, t);
+        if (Kars(b.Vade, t) < 0) return GunFarki(b.Vade, t);
       }
       return 0;
     }
@@ -252,7 +252,7 @@ namespace TarlaBayi
           ["tahsil_eden_id"] = s.Bos("satici_id") ? (object)null : s["satici_id"] };
         // Passing the found id updates the existing entry, so saving a sale again does not make a
         // second collection.
-        app.Kaydet("cari_hareket", k, tahsilat?.Id, null, new KaydetSecenek { Sessiz = true, Denetim = false });
+        app.Kaydet("cari_hareket", k, tahsilat?.Id, null, SistemYazimi);
       }
       else if (tahsilat != null) app.Db.SilId("cari_hareket", tahsilat.Id);
     }
@@ -366,7 +366,7 @@ namespace TarlaBayi
     /// cariler atlanır. Döner: (tahakkuk edilen cari sayısı, toplam tutar, atlanan cariler ve nedenleri).
     /// </summary>
     public static (int Adet, decimal Toplam, List<string> Atlananlar) TopluGecikmeTahakkuk(
-      Uygulama app, System.Collections.Generic.IEnumerable<long> cariler, string tarih)
+      Uygulama app, IEnumerable<long> cariler, string tarih)
     {
       var adet = 0;
       decimal toplam = 0;
@@ -401,7 +401,7 @@ namespace TarlaBayi
 
     public static HareketToplami HareketToplam(Uygulama app, long urunId, string bas, string bit)
     {
-      (string, object[]) dy(string kolon)
+      (string, object[]) tarihKosulu(string kolon)
       {
         var ek = string.Empty;
         var parametreler = new List<object> { urunId };
@@ -412,15 +412,15 @@ namespace TarlaBayi
       }
 
       var d = app.Db;
-      var (ea, pa) = dy("a.`fatura_tarihi`");
+      var (ea, pa) = tarihKosulu("a.`fatura_tarihi`");
       var giris = d.DegerOndalik(
         "SELECT COALESCE(SUM(k.`miktar`), 0) FROM `alis_kalem` k JOIN `alis` a ON a.`id` = k.`alis_id`" +
         " WHERE k.`urun_id` = ?" + ea, pa);
-      var (es, ps) = dy("s.`tarih`");
+      var (es, ps) = tarihKosulu("s.`tarih`");
       var satis = d.DegerOndalik(
         "SELECT COALESCE(SUM(CASE WHEN s.`tur` = 'iade' THEN -k.`miktar` ELSE k.`miktar` END), 0) FROM `satis_kalem` k" +
         " JOIN `satis` s ON s.`id` = k.`satis_id` WHERE k.`urun_id` = ? AND COALESCE(s.`iptal`, 0) = 0" + es, ps);
-      var (ef, pf) = dy("`tarih`");
+      var (ef, pf) = tarihKosulu("`tarih`");
       var fire = d.DegerOndalik(
         "SELECT COALESCE(SUM(`miktar`), 0) FROM `stok_hareket` WHERE `urun_id` = ? AND `tur`" +
         " IN ('fire_deaktivasyon', 'imha', 'tedarikciye_iade')" + ef, pf);
@@ -446,21 +446,21 @@ namespace TarlaBayi
         long id = u.Id;
         // Lots with no purchase are opening stock, added on top of the movement totals.
         var acilis = app.Db.DegerOndalik("SELECT COALESCE(SUM(`giris_miktar`), 0) FROM `lot` WHERE `urun_id` = ? AND `alis_id` IS NULL", id);
-        var onceGirdi = HareketToplam(app, id, null, ayonce);
-        var gonceki = HareketToplam(app, id, bas, ayson);
-        var d = acilis + onceGirdi.Giris - onceGirdi.Satis - onceGirdi.Fire + onceGirdi.Sayim;
-        var s = d + gonceki.Giris - gonceki.Satis - gonceki.Fire + gonceki.Sayim;
+        var onceki = HareketToplam(app, id, null, ayonce);
+        var buAy = HareketToplam(app, id, bas, ayson);
+        var d = acilis + onceki.Giris - onceki.Satis - onceki.Fire + onceki.Sayim;
+        var s = d + buAy.Giris - buAy.Satis - buAy.Fire + buAy.Sayim;
         bool? mutabik = null;
-        // The book figure is only compared with live stock once the month has ended. For earlier
-        // months it stays null.
+        // The book figure is only compared with live stock while the month has not yet ended, since
+        // live stock is today's. For earlier months it stays null.
         if (Kars(ayson, Bugun()) >= 0)
         {
           var tum = HareketToplam(app, id, null, null);
           mutabik = Math.Abs(acilis + tum.Giris - tum.Satis - tum.Fire + tum.Sayim - UrunStok(app, id)) < 0.001m;
         }
         // A product with no opening stock and no movement in the month is left out of the summary.
-        if (Math.Abs(d) < 0.0001m && Math.Abs(gonceki.Giris) + Math.Abs(gonceki.Satis) + Math.Abs(gonceki.Fire) + Math.Abs(gonceki.Sayim) < 0.0001m) continue;
-        satirlar.Add(new IcmalSatiri(u, d, gonceki.Giris, gonceki.Satis, gonceki.Fire, gonceki.Sayim, s, s * u.Ondalik("ambalaj_miktar"), mutabik));
+        if (Math.Abs(d) < 0.0001m && Math.Abs(buAy.Giris) + Math.Abs(buAy.Satis) + Math.Abs(buAy.Fire) + Math.Abs(buAy.Sayim) < 0.0001m) continue;
+        satirlar.Add(new IcmalSatiri(u, d, buAy.Giris, buAy.Satis, buAy.Fire, buAy.Sayim, s, s * u.Ondalik("ambalaj_miktar"), mutabik));
       }
       return new GubreIcmali(bas, ayson, satirlar);
     }
@@ -480,7 +480,7 @@ namespace TarlaBayi
     /// <summary>"YYYY-AA" biçiminde ve AA 01-12 aralığında mı.</summary>
     public static bool AyGecerli(string ay)
     {
-      if (ay == null || ay.Length != 7 || !System.Text.RegularExpressions.Regex.IsMatch(ay, @"^\d{4}-\d{2}$")) return false;
+      if (ay == null || ay.Length != 7 || !Regex.IsMatch(ay, @"^\d{4}-\d{2}$")) return false;
       var aa = int.Parse(ay.Substring(5, 2), Inv);
       return aa >= 1 && aa <= 12;
     }
@@ -489,7 +489,7 @@ namespace TarlaBayi
     public static string AyAdiUzun(string ay)
     {
       var aa = int.Parse(ay.Substring(5, 2), Inv);
-      return CY.Veri.Tr.AyAdi(aa) + " " + ay.Substring(0, 4);
+      return AyAdi(aa) + " " + ay.Substring(0, 4);
     }
 
     /// <summary>
@@ -498,11 +498,11 @@ namespace TarlaBayi
     /// </summary>
     public static void IcmalKuyrugaEkle(Uygulama app, string ay)
     {
-      var alis = GubreIcmal(app, ay).Satirlar.Sum(s => s.Satis);
+      var satis = GubreIcmal(app, ay).Satirlar.Sum(s => s.Satis);
       // The key is the month as a number, for example "2026-05" gives 202605. The amount is at
       // least 0.01, even for a month with no sales.
       BildirimYaz(app, "GUBRE_ICMAL", "aylik_icmal", "donem", long.Parse(ay.Replace("-", ""), Inv),
-        null, 0, Math.Max(0.01m, alis), "Gübre satış-stok icmali " + ay, null);
+        null, 0, Math.Max(0.01m, satis), "Gübre satış-stok icmali " + ay, null);
     }
   }
 }
