@@ -3,7 +3,6 @@ using System.Windows;
 using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
-using Gb = global::TarlaBayi.Tb;
 namespace TarlaBayi;
 /// <summary>Bildirim merkezi: BKÜTS, GTS, B-Reçete ve TOBİS bildirimlerini toplu dışa aktarma ve onay kodlarını izleme.</summary>
 public static class BildirimMerkeziSayfasi
@@ -28,7 +27,7 @@ public static class BildirimMerkeziSayfasi
         }, "olusma_zamani ASC", 1000);
         // Null means there is nothing to export. The caller takes this as a prompt to select
         // pending notifications.
-        return liste.Count == 0 ? null : Gb.BildirimCsv(app, liste);
+        return liste.Count == 0 ? null : Tb.BildirimCsv(app, liste);
     }
 
     /// <summary>Dışa aktarılanları tek işlemde işaretler; gönderim zamanı ve gönderen kullanıcı yazılır.</summary>
@@ -58,7 +57,7 @@ public static class BildirimMerkeziSayfasi
         var sorunlar = new List<string>();
         foreach (var (id, girilen) in kodlar)
         {
-            var kod = Gb.Metin(girilen);
+            var kod = Tb.Metin(girilen);
             // Blank codes and id 0 are skipped without counting as a problem, so an untouched code
             // box never changes a record.
             if (kod.Length == 0 || id == 0) continue;
@@ -77,13 +76,13 @@ public static class BildirimMerkeziSayfasi
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
         // Unknown or missing tab and status values fall back to defaults, so every later lookup on
-        // Gb.Sistem[sekme] and Durumlar stays valid.
-        var sekme = Gb.Metin(b.Al("sistem", "BKUTS"));
-        if (!Gb.Sistem.ContainsKey(sekme)) sekme = "BKUTS";
-        var durumF = Gb.Metin(b.Al("durum", "acik"));
+        // Tb.Sistem[sekme] and Durumlar stays valid.
+        var sekme = Tb.Metin(b.Al("sistem", "BKUTS"));
+        if (!Tb.Sistem.ContainsKey(sekme)) sekme = "BKUTS";
+        var durumF = Tb.Metin(b.Al("durum", "acik"));
         if (!Durumlar.ContainsKey(durumF)) durumF = "acik";
-        var ay = Gb.Metin(b.Al("ay", null));
-        if (!Gb.AyGecerli(ay)) ay = Gb.GecenAy();   // geçersiz ya da boş ay: geçen ay
+        var ay = Tb.Metin(b.Al("ay", null));
+        if (!Tb.AyGecerli(ay)) ay = Tb.GecenAy();   // geçersiz ya da boş ay: geçen ay
         var yetki = app.Kimlik.Izin("bildirim", "yaz");
 
         void Yenile(string sistem, string? durum = null, string? yeniAy = null)
@@ -98,14 +97,14 @@ public static class BildirimMerkeziSayfasi
             b.Yenile();
         }
 
-        var sekmeler = Ui.Segment(Gb.Sistem.Select(kv =>
+        var sekmeler = Ui.Segment(Tb.Sistem.Select(kv =>
         {
             // The tab badge counts only pending and failed rows. Exported rows waiting for a code
             // are not shown in it.
             var kuyrukta = app.Say("bildirim", new Kosul { ["sistem"] = kv.Key, ["durum"] = new[] { "bekliyor", "hata" } });
             // The key is copied into a local so that each button's lambda captures its own tab.
             var anahtar = kv.Key;
-            return ((string)(kv.Value + (kuyrukta != 0 ? " (" + kuyrukta + ")" : "")), kv.Key == sekme, (System.Action)(() => Yenile(anahtar)));
+            return (kv.Value + (kuyrukta != 0 ? " (" + kuyrukta + ")" : ""), kv.Key == sekme, (System.Action)(() => Yenile(anahtar)));
         }));
         var simdi = Tr.Simdi();
         var ust = Ui.DengeliIzgara(new[]
@@ -124,19 +123,19 @@ public static class BildirimMerkeziSayfasi
             aySecim.Degisti += (_, _) => { if (aySecim.SeciliDeger is { } yeni && yeni != ay) Yenile("GUBRE_ICMAL", durumF, yeni); };
             var ayYazi = Ui.Yazi("Ay", false, 13, true, false);
             ayYazi.VerticalAlignment = VerticalAlignment.Center;
-            var oturum = Ui.Yatay(6, Ui.Buton("Yazdırılabilir rapor", "hayalet", "yazdir", () => Gezgin.Rapor("gubre-icmal", new { ay })));
-            if (yetki) oturum.Children.Add(Ui.Buton("İcmali kuyruğa ekle", "ana", "ekle", () =>
+            var araclar = Ui.Yatay(6, Ui.Buton("Yazdırılabilir rapor", "hayalet", "yazdir", () => Gezgin.Rapor("gubre-icmal", new { ay })));
+            if (yetki) araclar.Children.Add(Ui.Buton("İcmali kuyruğa ekle", "ana", "ekle", () =>
             {
                 // If queueing fails, the method stops before the success message and the refresh.
-                if (!KayitIslemleri.Dene(app, () => Gb.IcmalKuyrugaEkle(app, ay))) return;
-                app.Bildir("basari", Gb.AyAdiUzun(ay) + " gübre icmali kuyruğa eklendi; il/ilçe müdürlüğüne teslim edince onay/evrak numarasını girin.");
+                if (!KayitIslemleri.Dene(app, () => Tb.IcmalKuyrugaEkle(app, ay))) return;
+                app.Bildir("basari", Tb.AyAdiUzun(ay) + " gübre icmali kuyruğa eklendi; il/ilçe müdürlüğüne teslim edince onay/evrak numarasını girin.");
                 KayitIslemleri.Duyur("bildirim");
                 b.Yenile();
             }));
             yigin.Children.Add(Ui.Kart(Ui.Dikey(14,
                 Ui.Yatay(10, ayYazi, aySecim),
                 TbRaporlar.GubreIcmalGovde(app, ay)),
-                Gb.AyAdiUzun(ay) + " gübre satış-stok icmali", oturum));
+                Tb.AyAdiUzun(ay) + " gübre satış-stok icmali", araclar));
         }
         var kosul = new Kosul { ["sistem"] = sekme };
         // "acik" means every status that still needs work. "tumu" adds no status filter at all.
@@ -172,7 +171,7 @@ public static class BildirimMerkeziSayfasi
                 secimler.Add(secim);
                 secimKutu = secim;
             }
-            var sure = Gb.SureRozet(kayit);
+            var sure = Tb.SureRozet(kayit);
             // Durum hücresi: rozet ve varsa hata nedeni.
             var durum = new System.Windows.Controls.StackPanel();
             durum.Children.Add(Ui.SecimRozeti(app, "bildirim", "durum", kayit["durum"]));
@@ -189,7 +188,7 @@ public static class BildirimMerkeziSayfasi
             }
             // The checkbox and code cells may be null for rows that cannot be selected or edited.
             // The table receives them as they are.
-            satirlar.Add([secimKutu!, Ui.Baglanti(kayit.Metin("bildirim_no"), () => Gezgin.Ac("bildirim", id)), Gb.Islem.TryGetValue(kayit.Metin("islem"), out var i) ? i : kayit.Metin("islem"),
+            satirlar.Add([secimKutu!, Ui.Baglanti(kayit.Metin("bildirim_no"), () => Gezgin.Ac("bildirim", id)), Tb.Islem.TryGetValue(kayit.Metin("islem"), out var i) ? i : kayit.Metin("islem"),
                 kaynak, kayit.Bos("cari_id") ? "—" : app.GorunumAdi("cari", kayit.Tam("cari_id")), kayit.Tam("karekod_sayisi").ToString(Inv),
                 Tr.SayiKisa(kayit["miktar"]), Tr.TarihSaatBicim(kayit["olusma_zamani"]), sure is (var ad, var tur) ? Ui.Rozet(ad, tur) : TbArayuz.Yok(), durum, onay!]);
         }
@@ -210,7 +209,7 @@ public static class BildirimMerkeziSayfasi
                 if (disa == null) { app.Bildir("uyari", "Dışa aktarmak için bekleyen bildirim seçin."); return; }
                 // A null result from the file export is treated as cancelled or failed. The
                 // records are then not marked, so they stay pending.
-                if (DisaAktar.Tablo(app, sekme.ToLowerInvariant() + "-bildirim-" + Saat.Simdi.ToString("yyyy-MM-dd-HHmmss", Inv), Gb.Sistem[sekme], Gb.BildirimCsvBasliklari, disa) is null) return;
+                if (DisaAktar.Tablo(app, sekme.ToLowerInvariant() + "-bildirim-" + Saat.Simdi.ToString("yyyy-MM-dd-HHmmss", Inv), Tb.Sistem[sekme], Tb.BildirimCsvBasliklari, disa) is null) return;
                 // Marking happens only after the file has been written. A failed save never leaves
                 // records labelled as exported without a file.
                 if (!KayitIslemleri.Dene(app, () => Isaretle(app, liste))) return;
@@ -231,7 +230,7 @@ public static class BildirimMerkeziSayfasi
             });
             govde.Children.Add(TbArayuz.Dugmeler(aktar, onayla));
         }
-        yigin.Children.Add(Ui.Kart(govde, Gb.Sistem[sekme] + " bildirimleri"));
+        yigin.Children.Add(Ui.Kart(govde, Tb.Sistem[sekme] + " bildirimleri"));
         yigin.Children.Add(Ui.Ipucu("TarlaBayi bakanlık sistemlerine (BKÜTS, B-Reçete, GTS, TOBİS) doğrudan bağlanmaz: kuyruk Excel/CSV olarak dışa aktarılır, ilgili sistemde işlenir ve alınan onay kodu buraya girilir. Son gönderim süresi Ayarlar › Program ayarları › Bildirim son gönderim süresi ile belirlenir."));
         return yigin;
     }

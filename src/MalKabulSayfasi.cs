@@ -83,9 +83,9 @@ public static class MalKabulSayfasi
   {
     // The invoice id comes from the "alis" parameter; failing that, a generic view link with
     // v="alis" supplies it through "id". Non-numeric or zero values count as no selection.
-    var alisNo = SayiyaCevir(Tb.Metin(b.Al("alis"))) ?? (Tb.Metin(b.Al("v")) == "alis" ? SayiyaCevir(Tb.Metin(b.Al("id"))) : null);
+    var alisId = SayiyaCevir(Tb.Metin(b.Al("alis"))) ?? (Tb.Metin(b.Al("v")) == "alis" ? SayiyaCevir(Tb.Metin(b.Al("id"))) : null);
 
-    var alis = alisNo is { } s ? app.Bul("alis", s) : null;
+    var alis = alisId is { } s ? app.Bul("alis", s) : null;
 
     var secim = Ui.Secim(null, app.Listele("alis", new Kosul(), "fatura_tarihi DESC", 60).Select(a => new SecimOgesi(a.Id.ToString(Inv), a.Metin("alis_no") + " · " + app.GorunumAdi("cari", a.Tam("tedarikci_id")) + " · " + Tr.TarihBicim(a["fatura_tarihi"]) + (a.Tam("beklenen_karekod") > 0 ? " · " + a.Tam("okutulan_karekod") + "/" + a.Tam("beklenen_karekod") + " karekod" : string.Empty))).ToList(), alis?.Id.ToString(Inv), "Alış faturası seçin…");
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using TarlaBayi;
 using CY.Veri;
 using CY.Arayuz;
 using CY.Belge;

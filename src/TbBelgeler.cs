@@ -117,15 +117,15 @@ public static class TbBelgeler
         // purchases (Sira 1) list before ledger entries (Sira 2); the document number then fixes
         // the order so the running balance is repeatable.
         var hareketler = hamHareketler.OrderBy(h => h.Tarih, StringComparer.Ordinal).ThenBy(h => h.Sira).ThenBy(h => h.Belge, StringComparer.Ordinal).ToList();
-        decimal yur = 0, borcTop = 0, alacakTop = 0;
+        decimal bakiye = 0, borcTop = 0, alacakTop = 0;
         var satirlar = new List<IReadOnlyList<string>>();
         foreach (var h in hareketler)
         {
             // A positive balance means the account owes the dealer; it is summed in the display
             // order, so each row shows the balance after that movement.
-            yur += h.Borc - h.Alacak; borcTop += h.Borc; alacakTop += h.Alacak;
+            bakiye += h.Borc - h.Alacak; borcTop += h.Borc; alacakTop += h.Alacak;
             satirlar.Add(new[] { Tr.TarihBicim(h.Tarih), K(h.Belge), K(Tr.Kisalt(h.Tur, 70)),
-                h.Borc != 0 ? Tr.ParaBicim(h.Borc, "₺") : "", h.Alacak != 0 ? Tr.ParaBicim(h.Alacak, "₺") : "", Tr.ParaBicim(yur, "₺") });
+                h.Borc != 0 ? Tr.ParaBicim(h.Borc, "₺") : "", h.Alacak != 0 ? Tr.ParaBicim(h.Alacak, "₺") : "", Tr.ParaBicim(bakiye, "₺") });
         }
         b.Kutu("Cari hesap ekstresi", k => k.TanimTablosu(new[] { ("Cari", K(c.Metin("unvan")) + " (" + c.Metin("cari_no") + ")"),
             ("TCKN / VKN", c.Bos("tckn_vkn") ? "—" : c.Metin("tckn_vkn")),
@@ -135,7 +135,7 @@ public static class TbBelgeler
         // zero.
         if (satirlar.Count == 0) satirlar.Add(new[] { "Hareket yok.", "", "", "", "", "" });
         b.Tablo(new[] { "Tarih", "Belge", "Açıklama", "Borç", "Alacak", "Bakiye" }, satirlar, new[] { 3, 4, 5 },
-            new[] { "Toplam", "", "", Tr.ParaBicim(borcTop, "₺"), Tr.ParaBicim(alacakTop, "₺"), Tr.ParaBicim(yur, "₺") });
+            new[] { "Toplam", "", "", Tr.ParaBicim(borcTop, "₺"), Tr.ParaBicim(alacakTop, "₺"), Tr.ParaBicim(bakiye, "₺") });
         var acik = Tb.AcikBorclar(app, cari);
         if (acik.Count > 0)
         {
@@ -144,10 +144,10 @@ public static class TbBelgeler
             b.Tablo(new[] { "Belge", "Tarih", "Vade", "Tutar", "Kalan" }, acik.Select(x => (IReadOnlyList<string>)new[] { K(x.No), Tr.TarihBicim(x.Tarih), Tr.TarihBicim(x.Vade) + (Tb.Kars(x.Vade, Tr.Bugun()) < 0 ? " (gecikmede)" : ""), Tr.ParaBicim(x.Tutar, "₺"), Tr.ParaBicim(x.Kalan, "₺") }).ToList(), new[] { 3, 4 });
         }
         // Mutabakat cümlesi: bakiyenin yönüne göre
-        var dev = yur > 0.005m ? "tarafınızın borçlu" : yur < -0.005m ? "tarafınızın alacaklı" : "hesabın kapalı";
+        var yon = bakiye > 0.005m ? "tarafınızın borçlu" : bakiye < -0.005m ? "tarafınızın alacaklı" : "hesabın kapalı";
         // The amount is printed as an absolute value; its direction is carried by the wording
         // chosen above.
-        b.Not($"**Mutabakat:** Kayıtlarımıza göre {Tr.TarihBicim(Tr.Bugun())} itibarıyla hesabınızda {Tr.ParaBicim(Math.Abs(yur), "₺")} tutarında {dev} olduğu görülmektedir. Mutabık olduğunuz takdirde bu ekstrenin imzalı bir örneğini bize iletmenizi; mutabık değilseniz hesap ekstrenizle birlikte bildirmenizi rica ederiz.");
+        b.Not($"**Mutabakat:** Kayıtlarımıza göre {Tr.TarihBicim(Tr.Bugun())} itibarıyla hesabınızda {Tr.ParaBicim(Math.Abs(bakiye), "₺")} tutarında {yon} olduğu görülmektedir. Mutabık olduğunuz takdirde bu ekstrenin imzalı bir örneğini bize iletmenizi; mutabık değilseniz hesap ekstrenizle birlikte bildirmenizi rica ederiz.");
         b.Imzalar(new Imza(TbArayuz.FirmaAdi(app, "Bayi"), "Kaşe / imza"), new Imza(c.Metin("unvan"), "Mutabıkız / değiliz — imza"));
     }
 

@@ -99,7 +99,7 @@ public static class TbDemo
             ("doz", doz), ("doz_birim", birim), ("su_miktari_lt_da", suda), ("uygulama_sayisi_max", sayi), ("bekleme_suresi_gun", bekleme)), null, null, sessiz);
 
         // ---- Çiftçiler + parseller ----
-        var cd = new (string ad, string mah, string ana, int ay, decimal limit, int cks, long? teh, (string ad, decimal dekar, string cesit)[] parseller)[]
+        var ciftciler = new (string ad, string mah, string ana, int ay, decimal limit, int cks, long? tahsilatciId, (string ad, decimal dekar, string cesit)[] parseller)[]
         {
             ("Mehmet Karaca","Turunçlu","narenciye",12, 150000, 1, null, new[]{ ("Turunçlu bahçe", 20m, "Washington Navel"), ("Dere kenarı mandalina", 12m, "Okitsu") }),
             ("Ali Rıza Doğan","Kuyuluk","pamuk",10, 120000, 1, tahsilatci, new[]{ ("Kuyuluk ova tarlası", 60m, "Carmen") }),
@@ -116,13 +116,13 @@ public static class TbDemo
             ("Abdullah Arslan","Yassıçalı","misir",10, 100000, 1, tahsilatci, new[]{ ("Yassıçalı sulu tarla", 60m, "FAO 650") }),
             ("Cemil Kılıç","Zerdali","bugday",6, 20000, 0, null, new[]{ ("Zerdali kıraç tarla", 30m, "Adana-99") }),
         };
-        // c and p are keyed by the index into cd, and p[i][j] by the parcel index. The sales,
-        // prescriptions and visits below refer to farmers by these indexes, so reordering cd
+        // c and p are keyed by the index into ciftciler, and p[i][j] by the parcel index. The sales,
+        // prescriptions and visits below refer to farmers by these indexes, so reordering ciftciler
         // changes who buys what.
         var c = new Dictionary<int, Kayit>(); var p = new Dictionary<int, Dictionary<int, Kayit>>();
-        for (int i = 0; i < cd.Length; i++)
+        for (int i = 0; i < ciftciler.Length; i++)
         {
-            var (ad, mah, ana, ay, limit, cks, teh, parseller) = cd[i];
+            var (ad, mah, ana, ay, limit, cks, tahsilatciId, parseller) = ciftciler[i];
             // Farmers with cks 0 get a null certificate date. Indexes 0, 4, 8 and 12 (i % 4 == 0)
             // get a 2.5 monthly term rate and the rest get 3. Indexes 2 and 13 default to cash,
             // and everyone else defaults to harvest-term payment.
@@ -131,7 +131,7 @@ public static class TbDemo
                 ["cks_kayitli"]=cks, ["cks_belge_tarihi"]= cks != 0 ? Tarih(-(int)Demo.Sayi(30,300)) : null, ["ana_urun"]=ana, ["hasat_ayi"]=ay, ["risk_limiti"]=limit,
                 ["aylik_vade_orani"]= i % 4 == 0 ? 2.5m : 3m, ["aylik_gecikme_orani"]=4, ["varsayilan_odeme"]= i==2 || i==13 ? "nakit" : "hasat_vadeli",
                 ["tahsilat_bolgesi"] = mah is "Kuyuluk" or "Yassıçalı" or "Zerdali" ? "Güney rota" : "Kuzey rota",
-                ["tahsilatci_id"]=teh, ["iys_izni"]= Demo.Olasilik(60)?1:0, ["kvkk_onay_tarihi"]= Tarih(-(int)Demo.Sayi(60,400)), ["aktif"]=1 };
+                ["tahsilatci_id"]=tahsilatciId, ["iys_izni"]= Demo.Olasilik(60)?1:0, ["kvkk_onay_tarihi"]= Tarih(-(int)Demo.Sayi(60,400)), ["aktif"]=1 };
             // The record is re-read after saving, so c[i] carries its Id and the stored values
             // rather than the input Kayit.
             long id = app.Kaydet("cari", cari, null, null, sessiz); c[i] = app.Bul("cari", id);
@@ -161,13 +161,13 @@ public static class TbDemo
         }
 
         // ---- Muhafaza deposu + tedarikçiler ----
-        var ham = app.Bul("cari", app.Kaydet("cari", new Kayit { ["tur"]="muhafaza_deposu", ["unvan"]="Çukurova Narenciye Muhafaza ve Paketleme Tesisi",
+        var muhafaza = app.Bul("cari", app.Kaydet("cari", new Kayit { ["tur"]="muhafaza_deposu", ["unvan"]="Çukurova Narenciye Muhafaza ve Paketleme Tesisi",
             ["tckn_vkn"]=Demo.Vkn(), ["telefon"]=Demo.SabitTelefon("322"), ["il"]="Adana", ["ilce"]="Kozan", ["koy_mahalle"]="Organize Sanayi",
             ["varsayilan_odeme"]="havale", ["cks_kayitli"]=0, ["aktif"]=1 }, null, null, sessiz));
-        var td = new Dictionary<string, long>();
+        var tedarikciler = new Dictionary<string, long>();
         foreach (var (a, unv, ilce) in new (string, string, string)[]
             {("akdeniz","Akdeniz Bitki Koruma Toptan A.Ş.","Seyhan"),("ova","Ova Gübre Dağıtım Ltd. Şti.","Yüreğir"),("bereketli","Bereketli Toprak Tohumculuk A.Ş.","Ceyhan")})
-            td[a] = app.Kaydet("cari", new Kayit { ["tur"]="tedarikci", ["unvan"]=unv, ["tckn_vkn"]=Demo.Vkn(), ["telefon"]=Demo.SabitTelefon("322"), ["il"]="Adana", ["ilce"]=ilce, ["aktif"]=1, ["cks_kayitli"]=0 }, null, null, sessiz);
+            tedarikciler[a] = app.Kaydet("cari", new Kayit { ["tur"]="tedarikci", ["unvan"]=unv, ["tckn_vkn"]=Demo.Vkn(), ["telefon"]=Demo.SabitTelefon("322"), ["il"]="Adana", ["ilce"]=ilce, ["aktif"]=1, ["cks_kayitli"]=0 }, null, null, sessiz);
         // Geçen sezondan devreden borçlar
         foreach (var (ci, tutar, gun) in new[] { (2, 18500m, -120), (6, 9200m, -75), (9, 6750m, -40) })
             app.Kaydet("cari_hareket", K(("tarih", Tarih(-200)), ("cari_id", c[ci].Id), ("tur","devir_borc"), ("tutar", tutar), ("vade_tarihi", Tarih(gun)), ("aciklama","Geçen sezondan devreden hasat borcu")), null, null, sessiz);
@@ -185,15 +185,15 @@ public static class TbDemo
                 ("denetim_sonucu", bt=="denetim"? "Yerinde kontrol: stok-karekod uyumlu, SKT'si geçen ürünler ayrılmış. Eksik bulunmadı." : null), ("aktif",1)), null, null, sessiz);
 
         // ---- Alışlar + karekod girişi ----
-        long alAkd = AlisKaydet(-200, td["akdeniz"], new (string, string, string?, decimal, string?)[]{("abamex","AB2501",Tarih(300),30,null),("asetaprid","AS2502",Tarih(200),30,null),("pyriprox","PY2411",Tarih(25),12,null),("tebuzol","TB2412",Tarih(-15),20,null),("klorantra","KL2503",Tarih(400),20,null),("bakir","BK2501",Tarih(500),40,null),("glifoz","GL2502",Tarih(600),15,null)}, "kismi", -110);
+        long alAkd = AlisKaydet(-200, tedarikciler["akdeniz"], new (string, string, string?, decimal, string?)[]{("abamex","AB2501",Tarih(300),30,null),("asetaprid","AS2502",Tarih(200),30,null),("pyriprox","PY2411",Tarih(25),12,null),("tebuzol","TB2412",Tarih(-15),20,null),("klorantra","KL2503",Tarih(400),20,null),("bakir","BK2501",Tarih(500),40,null),("glifoz","GL2502",Tarih(600),15,null)}, "kismi", -110);
         // Pack codes are generated from the saved purchase lines, so this call must come after
         // AlisKaydet. With a null limit, every tracked unit gets a code.
         KarekodGir(alAkd, null);
-        long alOva = AlisKaydet(-190, td["ova"], new (string, string, string?, decimal, string?)[]{("ure","UR-2501",null,120,null),("an","AN-2502",Tarih(900),30,null),("dap","DP-2501",null,80,null),("kompoze","KP-2501",null,60,null),("potas","PS-2501",null,40,null)}, "kismi", -100);
+        long alOva = AlisKaydet(-190, tedarikciler["ova"], new (string, string, string?, decimal, string?)[]{("ure","UR-2501",null,120,null),("an","AN-2502",Tarih(900),30,null),("dap","DP-2501",null,80,null),("kompoze","KP-2501",null,60,null),("potas","PS-2501",null,40,null)}, "kismi", -100);
         KarekodGir(alOva, null);
         // No KarekodGir call is made for the seed purchase, and both seed products have tracking
         // set to 0.
-        AlisKaydet(-185, td["bereketli"], new (string, string, string?, decimal, string?)[]{("bugday","BT-25-118",Tarih(160),60,"TR-01-25-001234"),("misir","MS-25-07",Tarih(240),40,"TR-01-25-004321")}, "odendi", -95);
+        AlisKaydet(-185, tedarikciler["bereketli"], new (string, string, string?, decimal, string?)[]{("bugday","BT-25-118",Tarih(160),60,"TR-01-25-001234"),("misir","MS-25-07",Tarih(240),40,"TR-01-25-004321")}, "odendi", -95);
 
         // ---- Reçeteler (ürün, reçete miktarı, doz/da) ----
         long r1 = ReceteYaz("BRC-01-2026-004512", 0, -150, -120, new[]{("abamex",4m,75m),("pyriprox",2m,75m)}, "Kırmızı örümcek, kabuklu bit");
@@ -207,7 +207,7 @@ public static class TbDemo
         Satis(-168, c[2], p[2][0], null, "nakit", new[]{("dap",10m),("bugday",8m)}, satici);
         Satis(-160, c[6], p[6][0], null, "hasat_vadeli", new[]{("ure",15m),("kompoze",10m)}, satici);
         Satis(-155, c[8], p[8][0], null, "kredi_karti", new[]{("tebuzol",4m),("ure",8m)}, satici);
-        TedarikciOdeme(-150, td["akdeniz"], 25000);
+        TedarikciOdeme(-150, tedarikciler["akdeniz"], 25000);
         Satis(-148, c[0], p[0][0], r1, "hasat_vadeli", new[]{("abamex",2m),("pyriprox",2m)}, muhendis);
         Satis(-145, c[4], p[4][0], null, "tarim_karti", new[]{("misir",6m),("kompoze",12m)}, satici);
         Satis(-140, c[0], p[0][0], r1, "nakit", new[]{("abamex",2m)}, muhendis);
@@ -217,20 +217,20 @@ public static class TbDemo
         Satis(-112, c[9], p[9][0], null, "nakit", new[]{("dap",8m),("ure",10m)}, satici);
         Satis(-105, c[12], p[12][0], null, "hasat_vadeli", new[]{("klorantra",4m),("an",5m)}, satici);
         Tahsilat(-100, c[6], 5000, "nakit");
-        TedarikciOdeme(-100, td["ova"], 40000);
+        TedarikciOdeme(-100, tedarikciler["ova"], 40000);
         Satis(-98, c[5], p[5][0], r2, "hasat_vadeli", new[]{("asetaprid",4m)}, muhendis);
         long kaynakSatis = Satis(-92, c[3], p[3][0], null, "kredi_karti", new[]{("bakir",6m),("potas",4m)}, satici); // iade kaynağı
         Satis(-85, c[4], p[4][0], null, "hasat_vadeli", new[]{("misir",8m),("kompoze",10m),("ure",10m)}, satici);
         // ---- İade faturası: çiftçi açılmamış ambalajı iade ediyor ----
-        string bkrK = app.Db.DegerMetin("SELECT `karekod` FROM `karekod` WHERE `satis_id` = ? AND `urun_id` = ? ORDER BY `id` LIMIT 1", kaynakSatis, u["bakir"]) ?? "";
+        string bakirKarekod = app.Db.DegerMetin("SELECT `karekod` FROM `karekod` WHERE `satis_id` = ? AND `urun_id` = ? ORDER BY `id` LIMIT 1", kaynakSatis, u["bakir"]) ?? "";
         app.Kaydet("satis", K(("tarih",Tarih(-80)), ("tur","iade"), ("cari_id",c[3].Id), ("odeme_tipi","nakit"),
             ("notlar","Fazla alınan, açılmamış ambalaj iadesi")), null, new[]{K(("urun_id",u["bakir"]),("miktar",1),
-            ("karekodlar",bkrK),("birim_fiyat",260),("kdv_orani",20),("iskonto_yuzde",0))}, sessiz);
+            ("karekodlar",bakirKarekod),("birim_fiyat",260),("kdv_orani",20),("iskonto_yuzde",0))}, sessiz);
         Satis(-78, c[2], p[2][0], null, "nakit", new[]{("ure",4m)}, satici);
         Satis(-70, c[6], p[6][0], null, "hasat_vadeli", new[]{("tebuzol",3m),("dap",10m)}, satici);
         Satis(-62, c[10], p[10][0], r3, "hasat_vadeli", new[]{("abamex",3m)}, muhendis);
         Tahsilat(-60, c[1], 10000, "havale");
-        Satis(-55, ham, null, null, "havale", new[]{("bakir",6m),("glifoz",2m)}, satici);
+        Satis(-55, muhafaza, null, null, "havale", new[]{("bakir",6m),("glifoz",2m)}, satici);
         Tahsilat(-50, c[2], 8000, "nakit", null, "Geçen sezon borcuna");
         // Şubeye transfer
         long lotBk = app.Db.DegerTam("SELECT `id` FROM `lot` WHERE `lot_no` = 'BK2501' ORDER BY `id` LIMIT 1");
@@ -242,12 +242,12 @@ public static class TbDemo
             ("aciklama","Kozan çarşı şubesine sevk")), null, null, sessiz);
         Satis(-48, c[9], p[9][0], null, "hasat_vadeli", new[]{("klorantra",5m),("an",6m)}, satici);
         // Ödenmemiş yeni alış; tebuzol karekodlarının yalnızca bir kısmı okutuldu
-        long alYeni = AlisKaydet(-40, td["akdeniz"], new (string, string, string?, decimal, string?)[]{("abamex","AB2507",Tarih(700),20,null),("tebuzol","TB2506",Tarih(650),20,null)}, "odenmedi", 3);
+        long alYeni = AlisKaydet(-40, tedarikciler["akdeniz"], new (string, string, string?, decimal, string?)[]{("abamex","AB2507",Tarih(700),20,null),("tebuzol","TB2506",Tarih(650),20,null)}, "odenmedi", 3);
         // Only 12 of the 20 tebuzol units get codes. The other 8 are left unscanned on purpose,
         // while every abamex unit is scanned.
         KarekodGir(alYeni, new Dictionary<long, long> { [u["tebuzol"]] = 12 });
         Satis(-35, c[12], p[12][0], null, "hasat_vadeli", new[]{("misir",6m),("potas",6m)}, satici);
-        Tahsilat(-30, c[0], 5000, "havale"); TedarikciOdeme(-30, td["bereketli"], 20000);
+        Tahsilat(-30, c[0], 5000, "havale"); TedarikciOdeme(-30, tedarikciler["bereketli"], 20000);
         long iptalSatis = Satis(-28, c[11], p[11][0], null, "nakit", new[]{("glifoz",2m),("ure",6m)}, satici);
         Tahsilat(-20, c[1], 6000, "tarim_karti");
         Satis(-18, c[7], p[7][0], r4, "hasat_vadeli", new[]{("asetaprid",2m),("bakir",4m)}, muhendis);

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
-using Al = CY.Veri.Alan;
 
 namespace TarlaBayi;
 
@@ -53,8 +52,8 @@ public static class TbRaporlar
                 int gun = Tr.GunFarki(r.Vade, bugun);
                 // Buckets split on days past due: zero or fewer is not yet due, then 1–30, 31–60,
                 // 61–90 and over 90. For example, 45 days late falls into g60.
-                var anacKova = gun <= 0 ? "gelmemis" : gun <= 30 ? "g30" : gun <= 60 ? "g60" : gun <= 90 ? "g90" : "g90p";
-                kova[anacKova] += r.Kalan;
+                var kovaAdi = gun <= 0 ? "gelmemis" : gun <= 30 ? "g30" : gun <= 60 ? "g60" : gun <= 90 ? "g90" : "g90p";
+                kova[kovaAdi] += r.Kalan;
             }
 
             var gk = Tb.GecikmeHesapla(app, cari, bugun).Tutar;
@@ -141,7 +140,7 @@ public static class TbRaporlar
             });
         }
 
-        var cols = new List<TabloSutunu>
+        var sutunlar = new List<TabloSutunu>
         {
             new("Gübre", false, "2*", 170), new("Tip", false, "1.2*", 120),
             new("Devir", true), new("Giriş", true), new("Satış", true), new("Fire", true), new("Sayım ±", true),
@@ -150,7 +149,7 @@ public static class TbRaporlar
         };
         // Sayım ± has no total, since adjustments of both signs would not add up to anything
         // meaningful.
-        var tablo = Ui.Tablo(cols, satirlar,
+        var tablo = Ui.Tablo(sutunlar, satirlar,
             new object?[]
             {
                 Ui.Kalin("Toplam"), null, Tr.SayiKisa(tDevir), Tr.SayiKisa(tGiris), Tr.SayiKisa(tSatis),
@@ -379,8 +378,8 @@ public static class TbRaporlar
 
         // An empty or unparsable date falls back to the current calendar year. Both bounds are
         // inclusive yyyy-MM-dd strings, which ParseExact below relies on.
-        var bas = Al.TarihCoz(Tb.Metin(b.Al("bas"))) ?? Saat.Simdi.Year.ToString(Inv) + "-01-01";
-        var bit = Al.TarihCoz(Tb.Metin(b.Al("bit"))) ?? Saat.Simdi.Year.ToString(Inv) + "-12-31";
+        var bas = Alan.TarihCoz(Tb.Metin(b.Al("bas"))) ?? Saat.Simdi.Year.ToString(Inv) + "-01-01";
+        var bit = Alan.TarihCoz(Tb.Metin(b.Al("bit"))) ?? Saat.Simdi.Year.ToString(Inv) + "-12-31";
         // Returns are netted inside each aggregate by flipping the sign when the sale type is
         // 'iade', so a fully returned product nets to zero ciro and miktar. Lots missing a
         // purchase cost add zero cost, which raises the reported profit for those lines.

@@ -85,7 +85,7 @@ public static class VadeTahsilatSayfasi
         if (!Kapsamlar.ContainsKey(kapsam)) kapsam = "gecmis";
         // Accounting staff may accrue interest even without general authorisation.
         var yetkili = Tb.Yetkili(app) || Tb.Rol(app) == "muhasebe";
-        var ben = Tb.Rol(app) == "saha_tahsilatci";
+        var sahaTahsilatci = Tb.Rol(app) == "saha_tahsilatci";
         // The cutoff date string must be in yyyy-MM-dd format, or ParseExact throws.
         var tarihGirdi = Ui.Tarih(null, DateTime.ParseExact(tarih, "yyyy-MM-dd", Inv)); tarihGirdi.Width = 150;
         var kapsamSecim = Ui.Secim(null, Kapsamlar, kapsam); kapsamSecim.Width = 330;
@@ -95,7 +95,7 @@ public static class VadeTahsilatSayfasi
         var hasatSecim = Ui.Secim(null, Tb.Aylar.Select(kv => new SecimOgesi(kv.Key.ToString(Inv), kv.Value)),
             hasat == 0 ? null : hasat.ToString(Inv), "Tüm hasat ayları");
         hasatSecim.Width = 180;
-        var sec = Ui.Buton("Listele", "ikincil", "filtre", () =>
+        var listele = Ui.Buton("Listele", "ikincil", "filtre", () =>
         {
             // The parameters are cleared before each rebuild, so a village or harvest filter the
             // user removed does not stay in effect. An empty selection leaves its key out
@@ -110,14 +110,14 @@ public static class VadeTahsilatSayfasi
         var etiket = Ui.Yazi("Hesap günü", false, 13, true);
         etiket.VerticalAlignment = System.Windows.VerticalAlignment.Center;
         var filtre = new System.Windows.Controls.WrapPanel();
-        foreach (var oge in new System.Windows.UIElement[] { etiket, tarihGirdi, kapsamSecim, koySecim, hasatSecim, sec })
+        foreach (var oge in new System.Windows.UIElement[] { etiket, tarihGirdi, kapsamSecim, koySecim, hasatSecim, listele })
         { if (oge is System.Windows.FrameworkElement f) f.Margin = new System.Windows.Thickness(0, 4, 10, 4); filtre.Children.Add(oge); }
         var grup = Hazirla(app, tarih, kapsam, koy, hasat);
         var liste = grup.SelectMany(g => g.Liste).ToList();
         var govde = Ui.Dikey(16, Ui.Kart(filtre),
             Ui.DengeliIzgara(new System.Windows.UIElement[]
             {
-                Ui.Istatistik("Çiftçi", liste.Count.ToString(Inv), "kullanicilar", "mavi", ben ? "size atanmış" : null),
+                Ui.Istatistik("Çiftçi", liste.Count.ToString(Inv), "kullanicilar", "mavi", sahaTahsilatci ? "size atanmış" : null),
                 Ui.Istatistik("Açık borç", Tr.ParaBicim(liste.Sum(s => s.Acik)), "para", "turuncu"),
                 Ui.Istatistik("Vadesi geçmiş", Tr.ParaBicim(liste.Sum(s => s.Gecmis)), "uyari", "kirmizi"),
                 Ui.Istatistik("Hesaplanan gecikme vade farkı", Tr.ParaBicim(liste.Sum(s => s.Vf.Tutar)), "hesap", "mor", "KDV hariç"),
@@ -128,14 +128,14 @@ public static class VadeTahsilatSayfasi
         // Write permission on cari_hareket controls the payment button. The interest vouchers are
         // controlled by the separate yetkili check.
         var yaz = app.Kimlik.Izin("cari_hareket", "yaz");
-        var liste2 = Ui.Dikey(12);
-        foreach (var (altGrup, ek) in grup)
+        var koyListesi = Ui.Dikey(12);
+        foreach (var (grupAdi, ciftciler) in grup)
         {
-            liste2.Children.Add(Ui.ZenginYazi((altGrup, true), $" ({ek.Count} çiftçi)"));
+            koyListesi.Children.Add(Ui.ZenginYazi((grupAdi, true), $" ({ciftciler.Count} çiftçi)"));
             var satirlar = new List<object?[]>();
-            foreach (var ekSatir in ek)
+            foreach (var satir in ciftciler)
             {
-                var cariId = ekSatir.Cari.Id;
+                var cariId = satir.Cari.Id;
                 System.Windows.UIElement? secim = null;
                 if (yetkili)
                 {
@@ -143,8 +143,8 @@ public static class VadeTahsilatSayfasi
                     // button acts on every eligible farmer by default.
                     var kutu = new System.Windows.Controls.CheckBox
                     {
-                        IsChecked = ekSatir.Vf.Tutar > 0,
-                        IsEnabled = ekSatir.Vf.Tutar > 0,
+                        IsChecked = satir.Vf.Tutar > 0,
+                        IsEnabled = satir.Vf.Tutar > 0,
                         Tag = cariId,
                         ToolTip = "Seç",
                         VerticalAlignment = System.Windows.VerticalAlignment.Center,
@@ -153,20 +153,20 @@ public static class VadeTahsilatSayfasi
                     secim = kutu;
                 }
                 var ad = new System.Windows.Controls.StackPanel();
-                ad.Children.Add(Ui.Baglanti(ekSatir.Cari.Metin("unvan"), () => Gezgin.Ac("cari", cariId)));
-                var telefon = Tr.TelefonBicim(ekSatir.Cari.Metin("telefon"));
-                ad.Children.Add(TbArayuz.Kucuk((telefon.Length > 0 ? telefon : "—") + " · hasat " + (Tb.Aylar.TryGetValue((int)ekSatir.Cari.Tam("hasat_ayi"), out var hm) ? hm : "—")));
+                ad.Children.Add(Ui.Baglanti(satir.Cari.Metin("unvan"), () => Gezgin.Ac("cari", cariId)));
+                var telefon = Tr.TelefonBicim(satir.Cari.Metin("telefon"));
+                ad.Children.Add(TbArayuz.Kucuk((telefon.Length > 0 ? telefon : "—") + " · hasat " + (Tb.Aylar.TryGetValue((int)satir.Cari.Tam("hasat_ayi"), out var hm) ? hm : "—")));
                 // Badge colour by the oldest overdue age: over 90 days is red, 31 to 90 is orange,
                 // and 30 or fewer is yellow. A farmer with nothing overdue shows the next due date
                 // instead.
-                System.Windows.UIElement gShp = ekSatir.EnEski is { } gun
+                System.Windows.UIElement gecikmeHucresi = satir.EnEski is { } gun
                     ? Ui.Rozet(gun + " gün", gun > 90 ? "kirmizi" : gun > 30 ? "turuncu" : "sari", true)
-                    : Ui.Yazi(ekSatir.SonrakiVade is null ? "—" : Tr.TarihBicim(ekSatir.SonrakiVade), false, 13);
+                    : Ui.Yazi(satir.SonrakiVade is null ? "—" : Tr.TarihBicim(satir.SonrakiVade), false, 13);
                 var islem = Ui.Yatay(6);
                 // The WhatsApp button appears only when a phone number is stored.
-                if (!ekSatir.Cari.Bos("telefon"))
+                if (!satir.Cari.Bos("telefon"))
                 {
-                    var adres = TbArayuz.WhatsApp(ekSatir.Cari.Metin("telefon"), ekSatir.Mesaj);
+                    var adres = TbArayuz.WhatsApp(satir.Cari.Metin("telefon"), satir.Mesaj);
                     islem.Children.Add(Ui.Buton("WhatsApp", "hayalet", "whatsapp", () => Ileti.Baglanti(adres), "Borç bilgilendirmesi (İYS onayı gerektirmez)"));
                 }
                 // The page refreshes only when the new-record dialog actually returns a record.
@@ -174,15 +174,15 @@ public static class VadeTahsilatSayfasi
                 satirlar.Add(new object?[]
                 {
                     secim, ad,
-                    Tr.ParaBicim(ekSatir.Acik),
-                    ekSatir.Gecmis > 0 ? Ui.Kalin(Tr.ParaBicim(ekSatir.Gecmis)) : TbArayuz.Yok(),
-                    gShp,
-                    ekSatir.Vf.Tutar > 0 ? Tr.ParaBicim(ekSatir.Vf.Tutar) : TbArayuz.Yok(),
-                    ekSatir.SonTahsilat is null ? "—" : Tr.TarihBicim(ekSatir.SonTahsilat),
+                    Tr.ParaBicim(satir.Acik),
+                    satir.Gecmis > 0 ? Ui.Kalin(Tr.ParaBicim(satir.Gecmis)) : TbArayuz.Yok(),
+                    gecikmeHucresi,
+                    satir.Vf.Tutar > 0 ? Tr.ParaBicim(satir.Vf.Tutar) : TbArayuz.Yok(),
+                    satir.SonTahsilat is null ? "—" : Tr.TarihBicim(satir.SonTahsilat),
                     islem,
                 });
             }
-            liste2.Children.Add(Ui.Tablo(new[]
+            koyListesi.Children.Add(Ui.Tablo(new[]
             {
                 new TabloSutunu("", false, "34"), new TabloSutunu("Çiftçi", false, "2*", 180),
                 new TabloSutunu("Açık borç", true), new TabloSutunu("Vadesi geçmiş", true),
@@ -190,7 +190,7 @@ public static class VadeTahsilatSayfasi
                 new TabloSutunu("Son tahsilat"), new TabloSutunu(""),
             }, satirlar, null, null, "Kayıt bulunamadı.", true, null, true));
         }
-        if (yetkili) liste2.Children.Add(TbArayuz.Dugmeler(Ui.Buton("Seçilenlere gecikme vade farkı dekontu yaz", "ana", "hesap", () =>
+        if (yetkili) koyListesi.Children.Add(TbArayuz.Dugmeler(Ui.Buton("Seçilenlere gecikme vade farkı dekontu yaz", "ana", "hesap", () =>
         {
             // Only boxes that are both ticked and enabled count. Farmers with no computed interest
             // get a disabled box, so they never reach the bulk accrual. The Tag always holds the
@@ -208,7 +208,7 @@ public static class VadeTahsilatSayfasi
             KayitIslemleri.Duyur("cari_hareket");
             b.Yenile();
         })));
-        govde.Children.Add(Ui.Kart(liste2, "Köy köy tahsilat listesi"));
+        govde.Children.Add(Ui.Kart(koyListesi, "Köy köy tahsilat listesi"));
         govde.Children.Add(Ui.Ipucu("Gecikme vade farkı = kalan borç × aylık gecikme oranı × gecikme günü / 30 (vade farkı dekontlarına yeniden işletilmez). Dekont KDV'li yazılır; aynı çiftçi için bir önceki tahakkuk gününe kadar olan dönem tekrar tahakkuk edilmez."));
         return govde;
     }
