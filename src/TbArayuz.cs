@@ -24,9 +24,9 @@ public static class TbArayuz
     {
         // Every role except "depo" sees the money figures; the WhatsApp debt reminder also depends
         // on this flag.
-        var id = k.Id; var aktif = Tb.Rol(app) != "depo"; var tedarikci = k.Metin("tur") == "tedarikci";
+        var id = k.Id; var paraGorunur = Tb.Rol(app) != "depo"; var tedarikci = k.Metin("tur") == "tedarikci";
         var icerik = new List<UIElement>();
-        if (aktif)
+        if (paraGorunur)
         {
             var bakiye = Tb.CariBakiye(app, id); var rl = k.Ondalik("risk_limiti");
             // The amount is shown as an absolute value and the sign is carried only by the colour:
@@ -52,7 +52,7 @@ public static class TbArayuz
         if (app.Kimlik.Izin("cari_hareket", "yaz")) dugme.Add(Ui.Buton("Tahsilat al", "ikincil", "para", () => Gezgin.YeniKayit("cari_hareket", new { cari_id = id, tur = "tahsilat" })));
         if (app.Kimlik.Izin("saha_ziyaret", "yaz")) dugme.Add(Ui.Buton("Saha notu", "ikincil", "yaprak", () => Gezgin.YeniKayit("saha_ziyaret", new { cari_id = id })));
         if (app.Kimlik.Izin("recete", "yaz")) dugme.Add(Ui.Buton("Reçete gir", "ikincil", "belge", () => Gezgin.YeniKayit("recete", new { cari_id = id })));
-        if (aktif && !k.Bos("telefon"))
+        if (paraGorunur && !k.Bos("telefon"))
         {
             // The balance is read again here; the earlier value is only in scope inside the money
             // block.
